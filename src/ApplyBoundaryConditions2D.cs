@@ -1,4 +1,3 @@
-using G2Convert.Triangulation;
 using GrasshopperIO;
 using Grasshopper2.Components;
 using Grasshopper2.Data;
@@ -112,7 +111,7 @@ namespace RenteTra
                     {
                         // A vertex near both a cold and a hot curve is marked as conflict, so
                         // neither condition is silently chosen over the other.
-                        tetmesh.VertexColors[i] = didwehit ? ColourIO.BoundaryStatusToColor(ColourIO.BS.conflict) : ColourIO.BoundaryStatusToColor(ColourIO.BS.hot);
+                        tetmesh.VertexColors[i] = didwehit ? ColourIO.BoundaryStatusToColor(ColourIO.BS.hotAndCold) : ColourIO.BoundaryStatusToColor(ColourIO.BS.hot);
                         break;
                     }
                 }

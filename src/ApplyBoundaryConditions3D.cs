@@ -1,18 +1,14 @@
 using Eto.Forms;
 using Grasshopper2.Components;
-using Grasshopper2.Json;
 using Grasshopper2.Parameters;
 using Grasshopper2.UI.Icon;
 using Rhino.Geometry;
 using GrasshopperIO;
 using Grasshopper2.Data;
 using Grasshopper2.Data.Meta;
-using Grasshopper2.Types.Geometry;
-using Grasshopper2.Utility;
 
 using Rhino;
 
-using static Grasshopper2.UI.WindowLayout;
 using Grasshopper2.UI;
 
 namespace RenteTra;
@@ -53,7 +49,7 @@ public sealed class ApplyBoundaryConditions3D : Component
     /// <inheritdoc />
     protected override IIcon IconInternal => AbstractIcon.FromBitmap(
         Trinf.GetEmbeddedResourceAsBitmap(
-            File: "BoundaryConditions22"
+            baseResourceName: "BoundaryConditions22"
         ));
 
     /// <inheritdoc />
@@ -118,7 +114,7 @@ public sealed class ApplyBoundaryConditions3D : Component
                 if (phm.DistanceTo(vertex) > maxpointdist) continue;
                 else
                 {
-                    san.VertexColors[vi] = ColourIO.BoundaryStatusToColor(coldset ? ColourIO.BS.inhot : ColourIO.BS.outhot);
+                    san.VertexColors[vi] = ColourIO.BoundaryStatusToColor(coldset ? ColourIO.BS.hotAndCold : ColourIO.BS.hot);
                     break;
                 }
                 

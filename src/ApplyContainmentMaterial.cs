@@ -1,18 +1,14 @@
 using Eto.Forms;
 using Grasshopper2.Components;
-using Grasshopper2.Json;
 using Grasshopper2.Parameters;
 using Grasshopper2.UI.Icon;
 using Rhino.Geometry;
 using GrasshopperIO;
 using Grasshopper2.Data;
 using Grasshopper2.Data.Meta;
-using Grasshopper2.Types.Geometry;
-using Grasshopper2.Utility;
 
 using Rhino;
 
-using static Grasshopper2.UI.WindowLayout;
 using Grasshopper2.UI;
 
 namespace RenteTra;

@@ -4,13 +4,9 @@ using System.Linq;
 using Grasshopper2;
 using Rhino.Geometry;
 using Grasshopper2.Doc;
-using Grasshopper2.Types;
-using Grasshopper2.Special;
-using Grasshopper2.Graphics;
 using Grasshopper2.Parameters;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
-using Rhino.Display;
 using Grasshopper2.Components;
 using System.Security.AccessControl;
 

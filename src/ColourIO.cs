@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Grasshopper2.UI;
-using Rhino.DocObjects;
 using Rhino.Geometry;
 using System.Drawing;
 using System.Linq;
@@ -176,7 +175,7 @@ namespace RenteTra
         /// Per-face material numbers are stored base64-encoded in the mesh user string. Missing
         /// data or a length that no longer matches the face count falls back to all zeros.
         /// </summary>
-        public static int[] GetMaterialIndices(Mesh mesh)
+        public static int[] GetMaterialIndices(this Mesh mesh)
         {
             var m = mesh.GetUserString("TRmesh_mi");
             if (m != null)
@@ -205,7 +204,7 @@ namespace RenteTra
         /// Builds one status per vertex and writes it as vertex colours. Indices in colds or hots
         /// outside the vertex range throw.
         /// </summary>
-        public static void SetVertexColors(Mesh m, IEnumerable<int> colds, IEnumerable<int> hots, bool naked)
+        public static void SetVertexColors(this Mesh m, IEnumerable<int> colds, IEnumerable<int> hots, bool naked)
         {
             BS[] bss = new BS[m.Vertices.Count];
             for (var i = 0; i < m.Vertices.Count; i++)
@@ -254,7 +253,7 @@ namespace RenteTra
         /// Reinterprets the decoded bytes as T in native byte order. A byte count not a multiple of
         /// the size of T drops the trailing bytes; invalid base64 throws FormatException.
         /// </summary>
-        public static T[] FromBase64<T>(string base64) where T : struct
+        public static T[] FromBase64<T>(this string base64) where T : struct
         {
             if (base64 == null)
             {

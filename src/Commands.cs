@@ -4,7 +4,6 @@ using System.Linq;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Geometry;
-using Rhino.Input.Custom;
 using System.Reflection;
 
 namespace RenteTra

@@ -7,7 +7,6 @@ using Grasshopper2.Data;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
 using Grasshopper2.Parameters;
-using Grasshopper2.Geometry;
 using Rhino.Geometry;
 using System.Drawing;
 

@@ -6,8 +6,6 @@ using Grasshopper2.Data;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
 using Grasshopper2.Parameters;
-using Grasshopper2.Types;
-using Grasshopper2.Types.Internal;
 using Rhino;
 using Rhino.Runtime;
 using Rhino.Geometry;

@@ -2,10 +2,7 @@ using Grasshopper2.Components;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
 using Grasshopper2.Parameters;
-using Grasshopper2.Types;
 using Rhino.Geometry;
-using Grasshopper2.Types.Internal;
-using Grasshopper2.Utility;
 using Grasshopper2.Types.Fields;
 using Rhino.UI;
 

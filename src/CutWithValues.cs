@@ -9,7 +9,6 @@ using Grasshopper2.UI.Icon;
 using GrasshopperIO;
 using Rhino.Geometry;
 using Grasshopper2.Data;
-using Grasshopper2.Types;
 using Rhino.Geometry.Collections;
 using Grasshopper2.UI;
 using Nomen = Grasshopper2.UI.Nomen;

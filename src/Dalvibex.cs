@@ -5,7 +5,6 @@ using System.Linq;
 using Grasshopper2.UI;
 using GrasshopperIO;
 using Grasshopper2.UI.Icon;
-using Grasshopper2.UI.Colour;
 using Grasshopper2.UI.Miscellaneous;
 
 namespace RenteTra

@@ -10,8 +10,6 @@ using Rhino.Geometry;
 using static Grasshopper2.Data.Garden;
 using System.Linq;
 using System.Diagnostics;
-using static Grasshopper2.Data.Garden.TwigParsing;
-using Grasshopper2.Serialisation;
 using Grasshopper2.Types.Colour;
 using Grasshopper2.Extensions;
 using static Grasshopper2.Extensions.VectorExtensionMethods;

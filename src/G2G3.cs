@@ -742,7 +742,7 @@ namespace RenteTra
             double[] conductivities,
             int[] hotVertices,
             int[] coldVertices,
-            double tolerance
+            double tolerance = 1e-6
         )
         {
             IsValid = false;

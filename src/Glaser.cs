@@ -1,5 +1,4 @@
 using Eto.Drawing;
-using G2Convert.Triangulation;
 using GrasshopperIO;
 using Grasshopper2.Components;
 using Grasshopper2.Data;

@@ -1,5 +1,4 @@
 #region Usings
-using Grasshopper2.Attributes;
 using Grasshopper2.Components;
 using Grasshopper2.Data;
 using Rhino.Geometry;

@@ -3,8 +3,6 @@ using System.Linq;
 using Grasshopper2.Components;
 using GrasshopperIO;
 using Rhino.Geometry;
-using Rhino.Collections;
-using Rhino.Display;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
 using System.Reflection;
@@ -13,7 +11,7 @@ using System.Reflection;
 namespace RenteTra
 {
   [IoId("00000001-14f7-48ab-acf6-3a0481b9f715")]
-  public class IBeam : Component
+  public partial class IBeam : Component
   {
     #region Base64 coded input mesh
     /// <summary>

@@ -29,6 +29,7 @@ namespace RenteTra
         [ModuleInitializer]
         internal static void Initialize()
         {
+            SetupAssemblyResolve();
             try
             {
                 // Failing to load Grasshopper2 only clears the flag; the method returns without

@@ -3,32 +3,21 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using RenteTra.Coloured;
 using Grasshopper2.Components;
 using Grasshopper2.Data;
 using Grasshopper2.Data.Meta;
-using Grasshopper2.Data.Meta.Basic;
-using Grasshopper2.Data.Tree;
 using Grasshopper2.Doc;
-using Grasshopper2.Doc.Objects;
-using Grasshopper2.Exceptions;
 using Grasshopper2.Extensions;
 using Grasshopper2.Parameters;
-using Grasshopper2.Parameters.Basic;
 using Grasshopper2.Parameters.Standard;
-using Grasshopper2.Types;
 using Grasshopper2.Types.Colour;
 using Grasshopper2.UI;
-using Grasshopper2.UI.Colour;
 using Grasshopper2.UI.Icon;
 using GrasshopperIO;
-using GrasshopperIO.Serialization;
-using GrasshopperIO.Serialization.IO;
 using Rhino.Commands;
 using Rhino.Geometry;
 using Rhino.Geometry.Collections;
 using Rhino.PlugIns;
-using Rhino.Render;
 
 namespace RenteTra
 {

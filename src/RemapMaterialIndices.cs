@@ -1,6 +1,5 @@
 using Eto.Drawing;
 using Grasshopper2.Components;
-using Grasshopper2.Geometry;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
 using GrasshopperIO;

@@ -1,6 +1,5 @@
 using System;
 using GrasshopperIO;
-using Grasshopper2.Types;
 using Grasshopper2.Data;
 using Grasshopper2.Types.Fields;
 using Grasshopper2.Extensions;

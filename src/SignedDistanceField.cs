@@ -4,7 +4,6 @@ using Grasshopper2.Parameters;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;
 using Rhino.Geometry;
-using Grasshopper2.Errors;
 
 namespace RenteTra
 {

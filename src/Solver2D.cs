@@ -9,11 +9,9 @@ using Rhino.Geometry;
 using GrasshopperIO;
 using Grasshopper2.Data;
 using Grasshopper2.Data.Meta;
-using Grasshopper2.IO.Params;
 using Grasshopper2.Types.Fields;
 using Grasshopper2.Extensions;
 
-using static Grasshopper2.UI.WindowLayout;
 using Grasshopper2.UI;
 using Plane = Rhino.Geometry.Plane;
 
@@ -107,7 +105,7 @@ public class Solver2D : Component, IPinCushion
     // IGH standard icon setup
     protected override IIcon IconInternal => AbstractIcon.FromBitmap(
         Trinf.GetEmbeddedResourceAsBitmap(
-            File: "iso3"
+            baseResourceName: "iso3"
         ));
 
 public IEnumerable<Guid> SupportedPins

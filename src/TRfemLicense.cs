@@ -1,7 +1,6 @@
 using Eto.Drawing;
 using GrasshopperIO;
 using Grasshopper2.Components;
-using Grasshopper2.Graphics;
 using Grasshopper2.Parameters;
 using Grasshopper2.UI;
 using Grasshopper2.UI.Icon;

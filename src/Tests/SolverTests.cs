@@ -86,7 +86,7 @@ public static class SolverTests
         // One reference material per face; the zeroed array puts every face in material 0.
         var trefs = new int[mesh.Faces.Count]; // All reference material 0
 
-        using var solver = new G2(mesh, trefs, cutoff: 0);
+        using var solver = new G2(mesh, trefs, method: 0);
         
         if (!solver.IsValid)
             throw new Exception("Solver should be valid after construction");
@@ -104,7 +104,7 @@ public static class SolverTests
     {
         try
         {
-            using var solver = new G2(null!, new int[0], cutoff: 0);
+            using var solver = new G2(null!, new int[0], method: 0);
             // Reaching this line means the constructor accepted null. The generic Exception thrown
             // here is not caught below, so the test fails.
             throw new Exception("Should have thrown ArgumentNullException");
@@ -123,7 +123,7 @@ public static class SolverTests
 
         try
         {
-            using var solver = new G2(mesh, wrongTrefs, cutoff: 0);
+            using var solver = new G2(mesh, wrongTrefs, method: 0);
             throw new Exception("Should have thrown ArgumentOutOfRangeException");
         }
         catch (ArgumentOutOfRangeException)
@@ -140,7 +140,7 @@ public static class SolverTests
         // Three cumulative flux levels, so three cumulative results are expected back.
         var cumulativeFluxes = new[] { 0.25, 0.5, 0.75 };
 
-        using var solver = new G2(mesh, trefs, cutoff: 0);
+        using var solver = new G2(mesh, trefs, method: 0);
         var (solutions, heatFlow, heatFlux, cumMesh, cumHeatFluxes) = solver.Solve(conductivities, cumulativeFluxes);
 
         // Validate solutions array
@@ -164,7 +164,7 @@ public static class SolverTests
         var trefs = new int[mesh.Faces.Count];
 
         // No using here, because the test disposes the solver by hand and then inspects it.
-        var solver = new G2(mesh, trefs, cutoff: 0);
+        var solver = new G2(mesh, trefs, method: 0);
         solver.Dispose();
 
         // After dispose, handle should be null
@@ -179,7 +179,7 @@ public static class SolverTests
         var mesh = CreateSimpleTriangleMesh();
         var trefs = new int[mesh.Faces.Count];
 
-        var solver = new G2(mesh, trefs, cutoff: 0);
+        var solver = new G2(mesh, trefs, method: 0);
         solver.Dispose();
         // Tests that disposing twice does not throw.
         solver.Dispose(); // Should not throw
