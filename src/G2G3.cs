@@ -592,11 +592,6 @@ namespace RenteTra
             try
             {
                 var errptr = gcError.AddrOfPinnedObject();
-                // update the native object only when the conductivities are not all equal
-                double val = conductivities[0];
-                // The update is skipped when every conductivity equals the first one, so a uniform
-                // array leaves whatever values the native object already holds.
-                if (conductivities.Any(c => c != val))
                 {
                     // update conductivities
                     var updateCode = Native.UpdateG2(
