@@ -14,7 +14,6 @@ namespace Grasshopper2.Parameters
     string Description { get; }
     Access Access { get; }
     Requirement Requirement { get; }
-    Type DataType { get; }
     IReadOnlyList<object> Values { get; }
     bool HasData { get; }
     new Phase Phase { get; set; }
@@ -32,7 +31,6 @@ namespace Grasshopper2.Parameters
     public string Description { get; } = description;
     public Access Access { get; } = access;
     public Requirement Requirement { get; } = requirement;
-    public Type DataType => typeof(T);
     public Phase Phase { get; set; } = Phase.Blank;
     public Twig<T> Data { get; private set; } = Twig<T>.Empty;
 
