@@ -31,7 +31,6 @@ namespace Grasshopper2.Components
     internal readonly List<IParameter> Outputs = [];
 
     public int InputCount => Inputs.Count;
-    public int OutputCount => Outputs.Count;
     public IParameter Input(int index) => Inputs[index];
     public IParameter Output(int index) => Outputs[index];
     public Parameter<T> Input<T>(int index) => (Parameter<T>)Inputs[index];

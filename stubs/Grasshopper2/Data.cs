@@ -80,7 +80,6 @@ namespace Grasshopper2.Data.Meta
     }
 
     public bool IsEmpty => _entries.Count == 0;
-    public IReadOnlyDictionary<MetaName, object> Entries => _entries;
 
     public static MetaData operator +(MetaData a, MetaData b) =>
       new([.. a._entries.Select(e => (e.Key, e.Value)), .. b._entries.Select(e => (e.Key, e.Value))]);

@@ -37,7 +37,6 @@ namespace Grasshopper2.UI.Icon
 
     sealed class BitmapIcon(Bitmap[] bitmaps) : AbstractIcon(IconType.Bitmap)
     {
-      public Bitmap[] Bitmaps { get; } = bitmaps;
       protected override void DrawInternal(IconContext context) { }
     }
   }

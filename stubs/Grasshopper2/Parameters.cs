@@ -10,9 +10,6 @@ namespace Grasshopper2.Parameters
   public interface IParameter : IDocumentObject
   {
     string Name { get; }
-    string NickName { get; }
-    string Description { get; }
-    Access Access { get; }
     Requirement Requirement { get; }
     IReadOnlyList<object> Values { get; }
     bool HasData { get; }

@@ -8,12 +8,7 @@ namespace Grasshopper2.UI
     int? group = null, Rank rank = Rank.Normal, string keywords = null)
   {
     public string Name { get; } = name;
-    public string Info { get; } = info;
-    public string Chapter { get; } = chapter;
     public string Section { get; } = section;
-    public int? Group { get; } = group;
-    public Rank Rank { get; } = rank;
-    public string Keywords { get; } = keywords;
   }
 
   [AttributeUsage(AttributeTargets.Field)]
