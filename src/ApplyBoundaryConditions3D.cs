@@ -61,9 +61,7 @@ public sealed class ApplyBoundaryConditions3D : Component
         access.GetTwig(index: 2, out Twig<Mesh> hotmeshes);
         access.GetItem(index: 3, out double maxpointdist);
 
-        // Quads are split on a copy so the sanitizer always gets a triangle mesh.
         var mm = m.DuplicateMesh();
-        mm.Faces.ConvertQuadsToTriangles();
 
         Mesh? san;
         try
@@ -75,8 +73,6 @@ public sealed class ApplyBoundaryConditions3D : Component
         {
             throw new Exception($"Sanitizer native error: {ex.Message}");
         }
-
-        m.Faces.ConvertQuadsToTriangles();
 
         // The colour list is sized to the vertex count first so that indexing by vertex below
         // stays in range.

@@ -47,7 +47,9 @@ namespace RenteTra
             var materialIndices = ColourIO.GetMaterialIndices(mesh);
             // Keeps only the facets whose material index is in the filter, and the selector yields
             // one flag per facet; an empty filter keeps no tets.
-            a.SetItem(0, Rhino.Geometry.Mesh.CreateFromFilteredFaceList(mesh, materialIndices.Select(i => filterSet.Contains(i))));
+            var filtered = Rhino.Geometry.Mesh.CreateFromFilteredFaceList(mesh, materialIndices.Select(i => filterSet.Contains(i)));
+            ColourIO.SetMaterialIndices(filtered, materialIndices.Where(i => filterSet.Contains(i)).ToArray());
+            a.SetItem(0, filtered);
             Atoms.atoms.Add(new Atom(0,GetType().Name));
         }
     }

@@ -5,13 +5,13 @@ namespace RenteTra
     /// </summary>
     internal struct MidpointEdge
     {
-        // two vertex indecies in the order that is the key of the dictionary
+        // two vertex indecies, the smaller first; the pair is the key of the dictionary
         public readonly uint A, B;
 
         public MidpointEdge(int vertex1Index, int vertex2Index)
         {
-            A = (uint)vertex1Index;
-            B = (uint)vertex2Index;
+            A = (uint)Math.Min(vertex1Index, vertex2Index);
+            B = (uint)Math.Max(vertex1Index, vertex2Index);
         }
 
         public override int GetHashCode()

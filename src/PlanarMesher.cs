@@ -58,6 +58,56 @@ namespace RenteTra
             }
         }
 
+        /// <summary>
+        /// Gives each face the index, in the seed list, of the first seed point in its subregion, or
+        /// -1 where its subregion holds no seed. A subregion is a set of faces joined across edges
+        /// that do not lie on a cutting curve. Without seed points nothing changes.
+        /// </summary>
+        static void SetSeedMaterials(Mesh mesh, List<Point3d> seeds, IEnumerable<Polyline> cuts, double tolerance)
+        {
+            if (mesh == null || seeds.Count == 0) return;
+            bool Near(Line l, Point3d p) => l.PointAt(Math.Clamp(l.ClosestParameter(p), 0, 1)).DistanceTo(p) <= tolerance;
+            bool OnCut((int, int) e) => cuts.Any(c => Enumerable.Range(0, c.Count - 1).Select(i => new Line(c[i], c[i + 1]))
+                .Any(l => Near(l, mesh.Vertices[e.Item1]) && Near(l, mesh.Vertices[e.Item2])));
+            (int, int)[] Edges(MeshFace f) =>
+                [(Math.Min(f.A, f.B), Math.Max(f.A, f.B)), (Math.Min(f.B, f.C), Math.Max(f.B, f.C)), (Math.Min(f.C, f.A), Math.Max(f.C, f.A))];
+
+            var facesOfEdge = new Dictionary<(int, int), List<int>>();
+            for (int f = 0; f < mesh.Faces.Count; f++)
+                foreach (var e in Edges(mesh.Faces[f]))
+                {
+                    if (!facesOfEdge.ContainsKey(e)) facesOfEdge[e] = new List<int>();
+                    facesOfEdge[e].Add(f);
+                }
+
+            var region = Enumerable.Repeat(-1, mesh.Faces.Count).ToArray();
+            int regions = 0;
+            for (int f = 0; f < region.Length; f++)
+            {
+                if (region[f] >= 0) continue;
+                region[f] = regions;
+                var stack = new Stack<int>();
+                stack.Push(f);
+                while (stack.Count > 0)
+                    foreach (var e in Edges(mesh.Faces[stack.Pop()]).Where(e => !OnCut(e)))
+                        foreach (var g in facesOfEdge[e].Where(g => region[g] < 0))
+                        {
+                            region[g] = regions;
+                            stack.Push(g);
+                        }
+                regions++;
+            }
+
+            // Going backwards lets the first seed in a subregion win.
+            var seedOfRegion = Enumerable.Repeat(-1, regions).ToArray();
+            for (int s = seeds.Count - 1; s >= 0; s--)
+            {
+                var mp = mesh.ClosestMeshPoint(seeds[s], 0);
+                if (mp != null) seedOfRegion[region[mp.FaceIndex]] = s;
+            }
+            ColourIO.SetMaterialIndices(mesh, region.Select(r => seedOfRegion[r]).ToArray());
+        }
+
         protected override void Process(IDataAccess access)
         {
             access.GetItem(0, out Polyline polyline);
@@ -89,8 +139,13 @@ namespace RenteTra
 
 
             // The cutting curves act as edges in the tessellation, so faces follow the material
-            // regions. The seed points are read but never applied here.
+            // regions.
             var m = Mesh.CreateFromTessellation(points, optional_lines.Items.Select(c => Points(c)), pl, true);
+
+            var seeds = seedpoints.Items.Select(p => p.Location).ToList();
+            access.GetTolerance(out var tolerance);
+            SetSeedMaterials(mes, seeds, [], tolerance);
+            SetSeedMaterials(m, seeds, optional_lines.Items, tolerance);
 
 
 

@@ -23,13 +23,13 @@ foreach (var type in typeof(TRfem).Assembly.GetTypes().Where(t => t.IsSubclassOf
     Console.WriteLine($"  {component.Nomen.Name} ({component.Nomen.Section})");
 }
 
-// A small 2D definition: PlanarMesher on a 2 x 1 rectangle, boundary conditions from a cold and a
-// hot curve, then Solver 2D.
+// A small 2D definition: PlanarMesher on a 2 x 1 rectangle cut in two halves, a seed point and so a
+// material in each, boundary conditions from a cold and a hot curve, then Solver 2D.
 var rectangle = new Polyline([new(0, 0, 0), new(2, 0, 0), new(2, 1, 0), new(0, 1, 0), new(0, 0, 0)]);
 var mesher = new PlanarMesher();
 mesher.Parameters.Input<Polyline>(0).Set(rectangle);
 mesher.Parameters.Input<Polyline>(1).Set(new Polyline([new(1, 0, 0), new(1, 1, 0)]));
-mesher.Parameters.Input<Point3d>(2).Set(new Point3d(0.5, 0.5, 0));
+mesher.Parameters.Input<Point3d>(2).Set([new Point3d(0.5, 0.5, 0), new Point3d(1.5, 0.5, 0)]);
 mesher.Solve();
 
 var boundary = new ApplyBoundaryConditions2D();
@@ -41,6 +41,7 @@ boundary.Solve();
 
 var solver2D = new Solver2D();
 solver2D.Parameters.Input<Mesh>(0).Set(boundary.Parameters.Output<Mesh>(0).Items);
+solver2D.Parameters.Input<double>(1).Set([1.0, 1.0]);
 solver2D.Solve();
 Report(solver2D);
 Console.WriteLine("--- temperatures: " + string.Join(" ", solver2D.Parameters.Output<double>(0).Items.Select(u => u.ToString("0.###"))));

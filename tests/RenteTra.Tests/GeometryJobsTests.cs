@@ -91,6 +91,21 @@ public class GeometryJobsTests
             .Select(e => (Math.Min(e.Item1, e.Item2), Math.Max(e.Item1, e.Item2))).Distinct();
         Assert.Equal(2, cut.Sum(e => (P(m1, e.Item1) - P(m1, e.Item2)).Length), 9);
 
+        // Seeds: the first in a subregion gives its faces their index, a subregion without one -1;
+        // TRmesh1 ignores the cut.
+        int[] Sides(Mesh m, int left, int right) => m.Faces.Select(f => P(m, f.A).X + P(m, f.B).X + P(m, f.C).X < 3 ? left : right).ToArray();
+        c.Run((2, new[] { new Point3d(1.5, 1, 0), new Point3d(1.7, 1, 0) }));
+        Assert.Equal(new int[2], c.Out<Mesh>(0).GetMaterialIndices());
+        Assert.Equal(Sides(c.Out<Mesh>(1), -1, 0), c.Out<Mesh>(1).GetMaterialIndices());
+        c.Run((2, new[] { new Point3d(1.5, 1, 0), new Point3d(0.5, 1, 0) }));
+        Assert.Equal(Sides(c.Out<Mesh>(1), 1, 0), c.Out<Mesh>(1).GetMaterialIndices());
+
+        // A cut ending on the outline of a turned plane leaves no triangle of zero area.
+        Point3d T(double x, double y) => new(0.8 * x - 0.6 * y, 0.6 * x + 0.8 * y, 0);
+        var turned = new PlanarMesher().Run((0, new Polyline([T(0, 0), T(4, 0), T(4, 2), T(2, 3), T(0, 2), T(0, 0)])),
+            (1, new[] { new Polyline([T(2, 0), T(2, 3)]) }), (2, Array.Empty<Point3d>())).Out<Mesh>(1);
+        Assert.Equal([2, 2, 3, 3], turned.Faces.Select(f => Math.Round(Area(turned, f), 6)).Order());
+
         var bad = new PlanarMesher().Run((0, Pl(0, 0, 1, 1, 3, 3, 0, 0)), (1, new[] { Pl(1, 1, 2, 2) }), (2, new[] { new Point3d(1, 1, 0) }));
         Assert.Equal("Plane fitting failure: Could not fit a plane through those points.", bad.Errors());
         Assert.Empty(bad.Outs<Mesh>(0));

@@ -135,6 +135,7 @@ public class MeshJobsTests
         for (int k = 0; k < 32; k++)
             for (int j = 0; j < 4; j++)
                 Assert.Equal(b.Vertices[b.Faces[kept[k]][j]], m.Vertices[m.Faces[k][j]]);
+        Assert.Equal(kept.Select(i => Mi48[i]), m.GetMaterialIndices());
     }
 
     [Fact]

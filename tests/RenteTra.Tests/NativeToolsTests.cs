@@ -60,6 +60,17 @@ public class NativeToolsTests
         var m = SolverJobsTests.Strip(3, mats: [5, 4, 3, 2, 1, 0]);
         var c = new ApplyBoundaryConditions3D().Run((0, m), (1, new[] { Wall(0.5) }), (2, new[] { Wall(1.5) }), (3, 0.6));
         AssertColoured(m, c.Out<Mesh>(0));
+
+        // A TRmesh keeps its tets and materials, and the input stays as it was.
+        var mats = Enumerable.Range(0, 48).Select(i => i % 5).ToArray();
+        var box = new ConstructStructuredTRfem().Run((0, 3), (1, 3), (2, 3), (5, mats)).Out<Mesh>(0);
+        var faces = box.Faces.ToArray();
+        var tr = c.Run((0, box), (1, new[] { Wall(0) }), (2, new[] { Wall(1) }), (3, 0.1)).Out<Mesh>(0);
+        Assert.Equal(faces, box.Faces);
+        Assert.Equal(48, tr.Faces.Count(f => f.IsQuad));
+        Assert.Equal(mats, tr.GetMaterialIndices());
+        Assert.Equal(tr.Vertices.Select(p => p.X == 0 ? BS.cold : p.X == 1 ? BS.hot : BS.unset),
+            Enumerable.Range(0, tr.Vertices.Count).Select(v => ColourIO.GetBSFromColor(tr.VertexColors[v])));
     }
 
     [Fact]

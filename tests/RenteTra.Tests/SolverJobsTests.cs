@@ -138,6 +138,9 @@ public class SolverJobsTests
     }
 
     [Fact]
+    public void Isosurfaces_EdgeKeyIgnoresOrder() => Assert.Equal(new MidpointEdge(3, 8), new MidpointEdge(8, 3));
+
+    [Fact]
     public void SolverTestsComponent_RunsOnlyWhenAsked()
     {
         var c = new SolverTestsComponent().Run();

@@ -150,6 +150,10 @@ namespace Rhino.Geometry
                     }
                 }
 
+            // A point a hair off a constraint leaves a triangle whose area is zero within rounding.
+            double Length2(int a, int b) => (at[b].X - at[a].X) * (at[b].X - at[a].X) + (at[b].Y - at[a].Y) * (at[b].Y - at[a].Y);
+            tris.RemoveAll(t => Math.Abs(Turn(t[0], t[1], t[2])) <= 1e-12 * (Length2(t[0], t[1]) + Length2(t[0], t[2])));
+
             if (tris.Count == 0) return null;
             var m = new Mesh();
             m.vertices.AddRange(at.Select(c => given.TryGetValue(c, out var p) ? p : plane.PointAt(c.X, c.Y)));
