@@ -69,7 +69,7 @@ namespace RenteTra
                 GC.KeepAlive(mesh);
                 if (code != 0)
                     throw new InvalidOperationException("ExtractBoundaryMeshWithStats error: " + Native.ExtractMessage(err));
-                return outpt == IntPtr.Zero ? null : Rhino.Runtime.Interop.CreateFromNativePointer(outpt) as Mesh;
+                return Rhino.Runtime.Interop.CreateFromNativePointer(outpt) as Mesh;
             }
             finally
             {

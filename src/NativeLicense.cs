@@ -21,7 +21,6 @@ namespace RenteTra
         /// </summary>
         public static string StatusLabel => _lastCode switch
         {
-            -1 => "License not checked",
             0 => "Licensed",
             _ => $"Not licensed (code {_lastCode})"
         };

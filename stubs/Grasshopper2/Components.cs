@@ -13,7 +13,7 @@ using Rhino.Geometry;
 
 namespace Grasshopper2.Components
 {
-  public enum Rank { Normal, Primary, Secondary, Tertiary, Quaternary, Quinary, Obscure, Advanced, Params, EsotericTools }
+  public enum Rank { Normal, Primary, Secondary, Quinary, Obscure, Advanced, Params, EsotericTools }
 
   public enum MessageLevel { Remark, Warning, Error }
 
@@ -22,7 +22,6 @@ namespace Grasshopper2.Components
   /// <summary>A component that declares parameters and pins.</summary>
   public interface IPinCushion
   {
-    IEnumerable<Guid> SupportedPins { get; }
   }
 
   public sealed class ParameterCollection
@@ -125,7 +124,6 @@ namespace Grasshopper2.Components
     {
     }
 
-    public IIcon Icon => IconInternal;
     protected virtual IIcon IconInternal => null;
 
     protected abstract void AddInputs(InputAdder inputs);

@@ -51,13 +51,9 @@ namespace Grasshopper2.Data
 namespace Grasshopper2.Data.Meta
 {
   /// <summary>A path-like name of a metadata entry.</summary>
-  public sealed class MetaName(params string[] path) : IEquatable<MetaName>
+  public sealed class MetaName
   {
-    public string[] Path { get; } = path;
-    public bool Equals(MetaName other) => other is not null && Path.SequenceEqual(other.Path);
-    public override bool Equals(object obj) => Equals(obj as MetaName);
-    public override int GetHashCode() => string.Join("/", Path).GetHashCode();
-    public override string ToString() => string.Join("/", Path);
+    public MetaName(params string[] path) { }
   }
 
   public static class StandardNames

@@ -1,7 +1,7 @@
 // Stand-in for the node editor (Grasshopper 2): solutions and the phases of document objects.
 namespace Grasshopper2.Doc
 {
-  public enum Phase { Blank, Expired, Computing, Completed }
+  public enum Phase { Blank, Expired, Completed }
 
   public interface IDocumentObject
   {

@@ -6,7 +6,6 @@ namespace Grasshopper2.Framework
 {
   public abstract class Plugin(Guid id, Nomen nomen, Version version)
   {
-    public Guid Id { get; } = id;
     public Nomen Nomen { get; } = nomen;
     public Version Version { get; } = version;
 

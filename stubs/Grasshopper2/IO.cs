@@ -7,7 +7,6 @@ namespace GrasshopperIO
   [AttributeUsage(AttributeTargets.Class)]
   public sealed class IoIdAttribute(string id) : Attribute
   {
-    public Guid Id { get; } = new Guid(id);
   }
 
   /// <summary>A key under which a value is stored.</summary>

@@ -9,8 +9,6 @@ namespace Grasshopper2.UI.Icon
 
   public interface IIcon
   {
-    IconType Type { get; }
-    void Draw(IconContext context);
   }
 
   /// <summary>Where an icon is drawn; the stand-in has no canvas.</summary>
@@ -18,9 +16,10 @@ namespace Grasshopper2.UI.Icon
   {
   }
 
-  public abstract class AbstractIcon(IconType type) : IIcon
+  public abstract class AbstractIcon : IIcon
   {
-    public IconType Type { get; } = type;
+    protected AbstractIcon(IconType type) { }
+
     public void Draw(IconContext context) => DrawInternal(context);
     protected abstract void DrawInternal(IconContext context);
 
@@ -45,38 +44,33 @@ namespace Grasshopper2.UI.Icon
 namespace Grasshopper2.UI.Icon.Vector
 {
   public enum SpecialColour { Empty, Fill, Edge, Text }
-  public enum FillEdgeOrder { FillThenEdge, EdgeThenFill }
+  public enum FillEdgeOrder { FillThenEdge }
 
-  /// <summary>A colour, literal or special (filled in by the theme when drawn).</summary>
+  /// <summary>A colour, literal or special (filled in by the theme when drawn; black here).</summary>
   public sealed class Kel
   {
     public Color Value { get; }
-    public SpecialColour Special { get; }
 
-    Kel(Color value, SpecialColour special) { Value = value; Special = special; }
+    Kel(Color value) { Value = value; }
 
-    public static Kel Make(Color colour) => new(colour, SpecialColour.Empty);
-    public static Kel Make(SpecialColour colour) => new(Colors.Black, colour);
+    public static Kel Make(Color colour) => new(colour);
+    public static Kel Make(SpecialColour colour) => new(Colors.Black);
   }
 
   /// <summary>A length in icon units.</summary>
-  public readonly struct Nem(float value)
+  public readonly struct Nem
   {
-    public float Value { get; } = value;
-    public static explicit operator Nem(float value) => new(value);
+    public static explicit operator Nem(float value) => new();
   }
 
   public sealed class Fill
   {
-    public Kel Colour { get; private init; }
-    public static Fill Make(Kel colour) => new() { Colour = colour };
+    public static Fill Make(Kel colour) => new();
   }
 
   public sealed class Edge
   {
-    public Kel Colour { get; private init; }
-    public Nem Width { get; private init; }
-    public static Edge Make(Kel colour, Nem width) => new() { Colour = colour, Width = width };
+    public static Edge Make(Kel colour, Nem width) => new();
   }
 
   public readonly record struct LineF(PointF Start, PointF End);
@@ -88,55 +82,46 @@ namespace Grasshopper2.UI.Icon.Vector
 
   public sealed class Lin : IShape
   {
-    public LineF Line { get; private init; }
-    public static Lin Make(LineF line) => new() { Line = line };
+    public static Lin Make(LineF line) => new();
   }
 
   public sealed class Bow : IShape
   {
-    public BezierF Bezier { get; private init; }
-    public static Bow Make(BezierF bezier) => new() { Bezier = bezier };
+    public static Bow Make(BezierF bezier) => new();
   }
 
   /// <summary>A sequence of segments drawn as one curve.</summary>
-  public sealed class Que(IShape[] segments) : IShape
+  public sealed class Que : IShape
   {
-    public IShape[] Segments { get; } = segments;
+    public Que(IShape[] segments) { }
   }
 
-  /// <summary>Records drawing instructions with the current order, fill and edge.</summary>
-  public sealed class Builder(int width, int height)
+  /// <summary>Takes a vector icon's drawing instructions; with no renderer it keeps none.</summary>
+  public sealed class Builder
   {
-    public int Width { get; } = width;
-    public int Height { get; } = height;
-    public List<(object shape, FillEdgeOrder order, Fill fill, Edge edge)> Instructions { get; } = [];
+    public Builder(int width, int height) { }
 
-    FillEdgeOrder _order;
-    Fill _fill;
-    Edge _edge;
+    public IDisposable WithOrder(FillEdgeOrder order) => new Scope();
+    public IDisposable WithFill(Fill fill) => new Scope();
+    public IDisposable WithEdge(Edge edge) => new Scope();
 
-    public IDisposable WithOrder(FillEdgeOrder order) { var old = _order; _order = order; return new Restore(() => _order = old); }
-    public IDisposable WithFill(Fill fill) { var old = _fill; _fill = fill; return new Restore(() => _fill = old); }
-    public IDisposable WithEdge(Edge edge) { var old = _edge; _edge = edge; return new Restore(() => _edge = old); }
+    public void Box(float x0, float y0, float x1, float y1) { }
+    public void Circle(float cx, float cy, float r) { }
+    public void Ellipse(float cx, float cy, float rx, float ry) { }
+    public void Line(float x0, float y0, float x1, float y1) { }
+    public void Polyline(PointF[] points) { }
+    public void Curve(Que curve) { }
 
-    public void Box(float x0, float y0, float x1, float y1) => Add(new RectangleF(x0, y0, x1 - x0, y1 - y0));
-    public void Circle(float cx, float cy, float r) => Ellipse(cx, cy, r, r);
-    public void Ellipse(float cx, float cy, float rx, float ry) => Add(new RectangleF(cx - rx, cy - ry, 2 * rx, 2 * ry));
-    public void Line(float x0, float y0, float x1, float y1) => Add(Lin.Make(new LineF(new PointF(x0, y0), new PointF(x1, y1))));
-    public void Polyline(PointF[] points) => Add(points);
-    public void Curve(Que curve) => Add(curve);
-
-    void Add(object shape) => Instructions.Add((shape, _order, _fill, _edge));
-
-    sealed class Restore(Action undo) : IDisposable
+    sealed class Scope : IDisposable
     {
-      public void Dispose() => undo();
+      public void Dispose() { }
     }
   }
 
-  public sealed class VectorIcon(Builder builder) : AbstractIcon(IconType.Vector)
+  public sealed class VectorIcon : AbstractIcon
   {
-    public Builder Builder { get; } = builder;
+    public VectorIcon(Builder builder) : base(IconType.Vector) { }
+
     protected override void DrawInternal(IconContext context) { }
   }
 }

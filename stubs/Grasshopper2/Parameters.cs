@@ -4,7 +4,7 @@ using Grasshopper2.Doc;
 
 namespace Grasshopper2.Parameters
 {
-  public enum Access { Item, List, Twig, Tree }
+  public enum Access { Item, List, Twig }
   public enum Requirement { Required, Optional }
 
   public interface IParameter : IDocumentObject
@@ -24,9 +24,6 @@ namespace Grasshopper2.Parameters
   public sealed class Parameter<T>(string name, string nickName, string description, Access access, Requirement requirement) : IParameter
   {
     public string Name { get; } = name;
-    public string NickName { get; } = nickName;
-    public string Description { get; } = description;
-    public Access Access { get; } = access;
     public Requirement Requirement { get; } = requirement;
     public Phase Phase { get; set; } = Phase.Blank;
     public Twig<T> Data { get; private set; } = Twig<T>.Empty;

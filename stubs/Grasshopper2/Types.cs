@@ -62,7 +62,7 @@ namespace Grasshopper2.Types.Colour
 
 namespace Grasshopper2.Types.Fields
 {
-  public enum FieldType { Scalar, Vector, Extension }
+  public enum FieldType { Scalar, Extension }
 
   public abstract class Field
   {
@@ -79,7 +79,7 @@ namespace Grasshopper2.Types.Fields
 
 namespace Grasshopper2.Types.Numeric
 {
-  public enum AngleKind { Mathematical, Degrees }
+  public enum AngleKind { Mathematical }
 
   /// <summary>An angle; Mathematical angles are in radians.</summary>
   public readonly record struct Angle(double Value, AngleKind Kind);

@@ -12,13 +12,13 @@ namespace Grasshopper2.UI
   }
 
   [AttributeUsage(AttributeTargets.Field)]
-  public sealed class UiNameAttribute(string name) : Attribute { public string Name { get; } = name; }
+  public sealed class UiNameAttribute(string name) : Attribute { }
 
   [AttributeUsage(AttributeTargets.Field)]
-  public sealed class UiInfoAttribute(string info) : Attribute { public string Info { get; } = info; }
+  public sealed class UiInfoAttribute(string info) : Attribute { }
 
   [AttributeUsage(AttributeTargets.Field)]
-  public sealed class UiTintAttribute(string tint) : Attribute { public string Tint { get; } = tint; }
+  public sealed class UiTintAttribute(string tint) : Attribute { }
 }
 
 namespace Grasshopper2.UI.Miscellaneous

@@ -3,9 +3,9 @@ using System.Reflection;
 
 namespace Rhino.Commands
 {
-    public enum Result { Success, Cancel, Nothing, Failure }
+    public enum Result { Success, Nothing, Failure }
 
-    public enum RunMode { Interactive, Scripted }
+    public enum RunMode { Scripted }
 
     public abstract class Command
     {

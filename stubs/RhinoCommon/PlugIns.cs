@@ -3,7 +3,7 @@ using Rhino.UI;
 
 namespace Rhino.PlugIns
 {
-    public enum LoadReturnCode { Success, ErrorShowDialog, ErrorNoDialog }
+    public enum LoadReturnCode { Success, ErrorShowDialog }
 
     public abstract class PlugIn
     {

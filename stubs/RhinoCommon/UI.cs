@@ -3,7 +3,7 @@ namespace Rhino.UI
 {
     public enum ShowMessageButton { OK }
 
-    public enum ShowMessageIcon { None, Warning }
+    public enum ShowMessageIcon { Warning }
 
     public static class Dialogs
     {

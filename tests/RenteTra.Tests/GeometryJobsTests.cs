@@ -61,7 +61,8 @@ public class GeometryJobsTests
             double a = Math.Atan2(y, x), mid = (Math.Floor(a / s) + 0.5) * s;
             return Math.Sqrt(x * x + y * y) * Math.Cos(a - mid) <= 0.4 * Math.Cos(s / 2) + 1e-12;
         }
-        var cen = m.Faces.Select(f => (P(m, f.A) + P(m, f.B) + P(m, f.C)) / 3).ToArray();
+        int[][] abc = m.Faces.Select(f => new[] { f.A, f.B, f.C }).ToArray();
+        var cen = abc.Select(t => new Point3d(t.Average(i => P(m, i).X), t.Average(i => P(m, i).Y), 0)).ToArray();
         var want = cen.Select(p => In(p.X, p.Y) ? 0 : In(p.X - 2, p.Y) ? 1 : -1).ToArray();
         Assert.Equal(want, inds);
         Assert.Equal((322, 321), (want.Count(i => i == 0), want.Count(i => i == 1)));

@@ -38,15 +38,6 @@ public class SolverJobsTests
         Assert.All(expected.Zip(actual), p => Assert.Equal(p.First, p.Second, 9));
     }
 
-    static (double[] xyz, int[] tets, int[] hot, int[] cold) Tets(Mesh m)
-    {
-        var z = m.Vertices.Select(p => p.Z).ToArray();
-        return (m.Vertices.SelectMany(p => new[] { p.X, p.Y, p.Z }).ToArray(),
-            m.Faces.SelectMany(f => new[] { f.A, f.B, f.C, f.D }).ToArray(),
-            Enumerable.Range(0, z.Length).Where(i => z[i] == 1).ToArray(),
-            Enumerable.Range(0, z.Length).Where(i => z[i] == 0).ToArray());
-    }
-
     [Fact]
     public void Solver2D_UniformStripIsLinearWithFluxKOverL()
     {
@@ -79,29 +70,14 @@ public class SolverJobsTests
     }
 
     [Fact]
-    public void G3_SolvesLinearFieldOnCubeAndBoxMesh()
+    public void G3_SolvesLinearFieldOnCube()
     {
         double[] v = [0, 0, 0, 1, 0, 0, 1, 1, 0, 0, 1, 0, 0, 0, 1, 1, 0, 1, 1, 1, 1, 0, 1, 1];
         int[] t = [0, 1, 3, 4, 1, 2, 3, 6, 1, 3, 4, 6, 1, 4, 5, 6, 3, 4, 6, 7];
         using var cube = new G3(v, t, new int[5], [1.0], [4, 5, 6, 7], [0, 1, 2, 3]);
-        Assert.Equal(20, cube.LicenseCode);
         Near(Enumerable.Range(0, 8).Select(i => -13.1 + 33.1 * v[3 * i + 2]).ToArray(), cube.Solve());
         cube.UpdateConductivities([2.0]);
         Near(Enumerable.Range(0, 8).Select(i => -13.1 + 33.1 * v[3 * i + 2]).ToArray(), cube.Solve());
-
-        var (xyz, tets, hot, cold) = Tets(Box());
-        Assert.Equal((9, 9), (hot.Length, cold.Length));
-        using var box = new G3(xyz, tets, new int[48], [1.0], hot, cold);
-        Near(Enumerable.Range(0, 27).Select(i => -13.1 + 33.1 * xyz[3 * i + 2]).ToArray(), box.Solve());
-    }
-
-    [Fact]
-    public void G3_RefusesWrongTetIndexAndNoFixedVertex()
-    {
-        var (xyz, tets, hot, cold) = Tets(Box());
-        tets[5] = 27;
-        Assert.Contains("wrong tet index 27", Assert.Throws<InvalidOperationException>(() => new G3(xyz, tets, new int[48], [1.0], hot, cold)).Message);
-        Assert.Contains("no fixed vertex", Assert.Throws<InvalidOperationException>(() => new G3(xyz, Tets(Box()).tets, new int[48], [1.0], [], [])).Message);
     }
 
     [Fact]

@@ -32,10 +32,10 @@ namespace Rhino.Geometry
         }
     }
 
+    /// <summary>A curve the user hands in; here a straight one (LineCurve).</summary>
     public abstract class Curve : GeometryBase
     {
-        /// <summary>The curve's vertices; the curve runs straight between them, parameter i at vertex i.</summary>
-        private protected abstract IReadOnlyList<Point3d> Points { get; }
+        private protected Line line;
 
         /// <summary>
         /// Parameter of the closest point; false when that point is farther than maximumDistance
@@ -43,45 +43,20 @@ namespace Rhino.Geometry
         /// </summary>
         public bool ClosestPoint(Point3d testPoint, out double t, double maximumDistance)
         {
-            t = 0;
-            double best = double.PositiveInfinity;
-            for (int i = 0; i + 1 < Points.Count; i++)
-            {
-                var segment = new Line(Points[i], Points[i + 1]);
-                double s = Math.Clamp(segment.ClosestParameter(testPoint), 0, 1);
-                double d = segment.PointAt(s).DistanceTo(testPoint);
-                if (d < best) { best = d; t = i + s; }
-            }
-            return best < double.PositiveInfinity && (maximumDistance <= 0 || best <= maximumDistance);
+            t = Math.Clamp(line.ClosestParameter(testPoint), 0, 1);
+            return maximumDistance <= 0 || line.PointAt(t).DistanceTo(testPoint) <= maximumDistance;
         }
-    }
-
-    public class PolylineCurve : Curve
-    {
-        private readonly Point3d[] points;
-
-        public PolylineCurve(IEnumerable<Point3d> points) => this.points = points.ToArray();
-
-        private protected override IReadOnlyList<Point3d> Points => points;
     }
 
     /// <summary>A straight curve; its parameter is the line's (0 at From, 1 at To).</summary>
     public class LineCurve : Curve
     {
-        private readonly Point3d[] points;
-
-        public LineCurve(Line line) : this(line.From, line.To) { }
-        public LineCurve(Point3d from, Point3d to) => points = new[] { from, to };
-
-        private protected override IReadOnlyList<Point3d> Points => points;
+        public LineCurve(Point3d from, Point3d to) => line = new Line(from, to);
     }
 
     public class TextDot : GeometryBase
     {
-        public TextDot(string text, Point3d location) { Text = text; Point = location; }
-
-        public string Text { get; set; }
-        public Point3d Point { get; set; }
+        public TextDot(string text, Point3d location) { }
     }
 
     public class Point : GeometryBase

@@ -15,23 +15,18 @@ namespace Rhino.Geometry.Collections
         public int Capacity { get => mesh.V.Capacity; set { } }
         public bool UseDoublePrecisionVertices { get; set; }
 
-        public Point3f this[int index]
-        {
-            get { var p = mesh.V[index]; return new Point3f((float)p.X, (float)p.Y, (float)p.Z); }
-            set => mesh.VW[index] = value;
-        }
+        public Point3f this[int index] { get { var p = mesh.V[index]; return new Point3f((float)p.X, (float)p.Y, (float)p.Z); } }
 
         public int Add(float x, float y, float z) => Add((double)x, y, z);
         public int Add(double x, double y, double z)
         {
-            mesh.VW.Add(new Point3d(x, y, z));
+            mesh.V.Add(new Point3d(x, y, z));
             return mesh.V.Count - 1;
         }
 
-        public void AddVertices(IEnumerable<Point3d> vertices) => mesh.VW.AddRange(vertices);
-        public void AddVertices(IEnumerable<Point3f> vertices) => mesh.VW.AddRange(vertices.Select(p => (Point3d)p));
+        public void AddVertices(IEnumerable<Point3d> vertices) => mesh.V.AddRange(vertices);
+        public void AddVertices(IEnumerable<Point3f> vertices) => mesh.V.AddRange(vertices.Select(p => (Point3d)p));
         public Point3d[] ToPoint3dArray() => mesh.V.ToArray();
-        public void Clear() => mesh.VW.Clear();
 
         public IEnumerator<Point3d> GetEnumerator() => mesh.V.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -53,11 +48,11 @@ namespace Rhino.Geometry.Collections
         public int AddFace(int vertex1, int vertex2, int vertex3) => AddFace(vertex1, vertex2, vertex3, vertex3);
         public int AddFace(int vertex1, int vertex2, int vertex3, int vertex4)
         {
-            mesh.FW.Add(new MeshFace(vertex1, vertex2, vertex3, vertex4));
+            mesh.F.Add(new MeshFace(vertex1, vertex2, vertex3, vertex4));
             return mesh.F.Count - 1;
         }
 
-        public void AddFaces(IEnumerable<MeshFace> faces) => mesh.FW.AddRange(faces);
+        public void AddFaces(IEnumerable<MeshFace> faces) => mesh.F.AddRange(faces);
 
         public bool SetFace(int index, int vertex1, int vertex2, int vertex3) => SetFace(index, vertex1, vertex2, vertex3, vertex3);
         /// <summary>Replaces face index; index == Count appends.</summary>
@@ -65,15 +60,15 @@ namespace Rhino.Geometry.Collections
         {
             if (index < 0 || index > mesh.F.Count) return false;
             var face = new MeshFace(vertex1, vertex2, vertex3, vertex4);
-            if (index == mesh.F.Count) mesh.FW.Add(face);
-            else mesh.FW[index] = face;
+            if (index == mesh.F.Count) mesh.F.Add(face);
+            else mesh.F[index] = face;
             return true;
         }
 
         /// <summary>Each quad ABCD becomes ABC in its place and ACD at the end.</summary>
         public bool ConvertQuadsToTriangles()
         {
-            var faces = mesh.FW;
+            var faces = mesh.F;
             int count = faces.Count;
             for (int i = 0; i < count; i++)
             {
@@ -90,7 +85,7 @@ namespace Rhino.Geometry.Collections
         public int DeleteFaces(IEnumerable<int> faceIndexes)
         {
             var drop = new HashSet<int>(faceIndexes);
-            var faces = mesh.FW;
+            var faces = mesh.F;
             var normals = mesh.FN;
             if (normals.Count == faces.Count)
             {
@@ -105,8 +100,6 @@ namespace Rhino.Geometry.Collections
             faces.AddRange(kept);
             return removed;
         }
-
-        public void Clear() => mesh.FW.Clear();
 
         public IEnumerator<MeshFace> GetEnumerator() => mesh.F.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -182,8 +175,6 @@ namespace Rhino.Geometry.Collections
         private readonly Mesh mesh;
         internal MeshVertexNormalList(Mesh mesh) => this.mesh = mesh;
 
-        public int Count => mesh.N.Count;
-
         /// <summary>Area-weighted vertex normals from the faces.</summary>
         public bool ComputeNormals()
         {
@@ -198,19 +189,10 @@ namespace Rhino.Geometry.Collections
         private readonly Mesh mesh;
         internal MeshFaceNormalList(Mesh mesh) => this.mesh = mesh;
 
-        public int Count => mesh.FN.Count;
-
         public int AddFaceNormal(Vector3d normal)
         {
             mesh.FN.Add(new Vector3f((float)normal.X, (float)normal.Y, (float)normal.Z));
             return mesh.FN.Count - 1;
-        }
-
-        public bool ComputeFaceNormals()
-        {
-            mesh.Sync();
-            mesh.ComputeFaceNormals();
-            return true;
         }
     }
 }

@@ -65,7 +65,6 @@ namespace Rhino.Geometry
         internal unsafe void Load(IntPtr pointer)
         {
             var p = (NativeMesh*)pointer;
-            tree = null;
             vertices.Clear();
             for (int i = 0; i < p->VertexCount; i++)
                 vertices.Add(new Point3d(p->Vertices[3 * i], p->Vertices[3 * i + 1], p->Vertices[3 * i + 2]));

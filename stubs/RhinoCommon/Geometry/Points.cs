@@ -20,15 +20,10 @@ namespace Rhino.Geometry
         public static implicit operator Point3d(Point3f p) => new(p);
         public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator +(Point3d p, Vector3d v) => new(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-        public static Point3d operator -(Point3d p, Vector3d v) => new(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
-        public static Point3d operator +(Point3d a, Point3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
-        public static Point3d operator *(Point3d p, double t) => new(p.X * t, p.Y * t, p.Z * t);
-        public static Point3d operator /(Point3d p, double t) => new(p.X / t, p.Y / t, p.Z / t);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
         public override bool Equals(object obj) => obj is Point3d p && p == this;
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
-        public override string ToString() => $"{X},{Y},{Z}";
     }
 
     /// <summary>Three floats x, y, z: code reinterprets bytes as Point3f[].</summary>
@@ -40,7 +35,6 @@ namespace Rhino.Geometry
         public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
 
         public static Vector3f operator -(Point3f a, Point3f b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public override string ToString() => $"{X},{Y},{Z}";
     }
 
     public struct Vector3d
@@ -78,7 +72,6 @@ namespace Rhino.Geometry
         public static Vector3d operator *(Vector3d v, double t) => new(v.X * t, v.Y * t, v.Z * t);
         public static Vector3d operator *(double t, Vector3d v) => v * t;
         public static Vector3d operator /(Vector3d v, double t) => new(v.X / t, v.Y / t, v.Z / t);
-        public override string ToString() => $"{X},{Y},{Z}";
     }
 
     [StructLayout(LayoutKind.Sequential)]
@@ -87,7 +80,5 @@ namespace Rhino.Geometry
         public float X, Y, Z;
 
         public Vector3f(float x, float y, float z) { X = x; Y = y; Z = z; }
-
-        public override string ToString() => $"{X},{Y},{Z}";
     }
 }

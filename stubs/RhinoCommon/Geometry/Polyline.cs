@@ -3,7 +3,6 @@ namespace Rhino.Geometry
 {
     public class Polyline : List<Point3d>
     {
-        public Polyline() { }
         public Polyline(IEnumerable<Point3d> collection) : base(collection) { }
 
         /// <summary>At least four points, the last equal to the first.</summary>

@@ -43,7 +43,7 @@ namespace Rhino.Geometry
             plane.PointAt(this.x.ParameterAt(x), this.y.ParameterAt(y), this.z.ParameterAt(z));
     }
 
-    public enum PlaneFitResult { Success, Inconclusive, Failure }
+    public enum PlaneFitResult { Success, Failure }
 
     public struct Plane
     {
@@ -199,11 +199,7 @@ namespace Rhino.Geometry
 
     public struct Rectangle3d
     {
-        public Rectangle3d(Plane plane, double width, double height) { Plane = plane; Width = width; Height = height; }
-
-        public Plane Plane { get; }
-        public double Width { get; }
-        public double Height { get; }
+        public Rectangle3d(Plane plane, double width, double height) { }
     }
 
     public struct Circle
@@ -212,7 +208,6 @@ namespace Rhino.Geometry
 
         public Plane Plane { get; }
         public double Radius { get; }
-        public Point3d Center => Plane.Origin;
     }
 
     public struct Cylinder
@@ -230,7 +225,6 @@ namespace Rhino.Geometry
 
         public Plane EquatorialPlane { get; }
         public double Radius { get; }
-        public Point3d Center => EquatorialPlane.Origin;
     }
 
     public struct Triangle3d
@@ -298,16 +292,6 @@ namespace Rhino.Geometry
             }
             inverseTransform = FromArray(inv);
             return true;
-        }
-
-        public static Transform operator *(Transform a, Transform b)
-        {
-            double[,] x = a.ToArray(), y = b.ToArray(), r = new double[4, 4];
-            for (int i = 0; i < 4; i++)
-                for (int j = 0; j < 4; j++)
-                    for (int k = 0; k < 4; k++)
-                        r[i, j] += x[i, k] * y[k, j];
-            return FromArray(r);
         }
 
         public static Point3d operator *(Transform t, Point3d p)
