@@ -72,8 +72,6 @@ namespace RenteTra
                 throw new Exception("Sanitizer native error: " + ex.Message);
             }
 
-            // This changes the input mesh itself, and nothing later reads from it.
-            m.Faces.ConvertQuadsToTriangles();
 
 
 

@@ -299,7 +299,7 @@ namespace RenteTra
 
         /// <summary>
         /// Returns true whenever the call got past resolution, even if the native function failed;
-        /// only DllNotFoundException propagates.
+        /// a missing library, a missing export or a library of the wrong architecture propagates.
         /// </summary>
         private static bool TestPInvokeCall()
         {
@@ -310,7 +310,7 @@ namespace RenteTra
                 int result = TestSldmMalloc(IntPtr.Zero, null, 0, out var handle, IntPtr.Zero);
                 return true; // If we get here, P/Invoke worked
             }
-            catch (System.DllNotFoundException)
+            catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)
             {
                 throw; // Re-throw to be caught by the caller
             }
@@ -407,7 +407,7 @@ namespace RenteTra
             Assembly? asm = Assembly.GetAssembly(typeof(TRfemCommand));
             if (asm == null) { return Rhino.Commands.Result.Success; }
             string? location = asm.Location; // path including filename
-            RhinoApp.WriteLine("from the installation folder - likely " + location + "using the Grasshopper 2 plugin manager.");
+            RhinoApp.WriteLine("from the installation folder - likely " + location + " using the Grasshopper 2 plugin manager.");
 
             RhinoApp.WriteLine("For further information and bug reports: support@plugin-vendor.example");
             RhinoApp.WriteLine("and https://plugin-vendor.example/trfem");

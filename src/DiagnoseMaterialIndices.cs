@@ -38,9 +38,9 @@ namespace RenteTra
             a.GetItem(1, out double opacity);
             var materialIndices = ColourIO.GetMaterialIndices(TRmesh);
             var rhinoMesh = TRmesh.DuplicateMesh();
-            // Unwelding with an angle of pi splits every shared vertex, so each face gets its own
+            // Unwelding with an angle of 0 splits every shared vertex, so each face gets its own
             // vertices and per-face colours do not bleed into neighbours.
-            rhinoMesh.Unweld(Math.PI,true);
+            rhinoMesh.Unweld(0,true);
             rhinoMesh.RebuildNormals();
             // Capacity and Count are set to the vertex count so SetColor can write each face's
             // vertices.

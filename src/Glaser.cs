@@ -220,11 +220,12 @@ namespace RenteTra
                     // The index must be smaller than the number of conductivities supplied.
                     int mat = mats[mp.FaceIndex];
 
-                    var lambda_tot = lambda[mat];
+                    // An index without a conductivity reads as NaN and is refused below.
+                    var lambda_tot = mat >= 0 && mat < lambda.Length ? lambda[mat] : double.NaN;
 
-                    // Conductivities that are negative, non-finite or above 100000 stop the whole
-                    // computation. Zero passes this check.
-                    if (double.IsNaN(lambda_tot) || !double.IsFinite(lambda_tot) || !double.IsRealNumber(lambda_tot) || lambda_tot < 0 || lambda_tot > 100000)
+                    // Conductivities that are not positive, non-finite or above 100000 stop the
+                    // whole computation.
+                    if (double.IsNaN(lambda_tot) || !double.IsFinite(lambda_tot) || !double.IsRealNumber(lambda_tot) || lambda_tot <= 0 || lambda_tot > 100000)
                     {
                         access.AddError("Invalid conductivity", "Invalid conductivity");
                         return;

@@ -485,6 +485,7 @@ namespace RenteTra
 
                                 
                                  res.Faces.AddFace(verts2[0], verts2[1], verts2[2], verts2[3]);
+                                 res.FaceNormals.AddFaceNormal(n);
                                  area2 += area4;
                              }
                          }
@@ -515,10 +516,9 @@ namespace RenteTra
             sortedIsomesh.Sort((x, y) => x.Item2.CompareTo(y.Item2));
 
             Gradient heat = grad ?? StandardGradients.Fire;
-            // The gradient is mapped onto 0–1 and sampled at the raw temperature. So the colours
-            // spread over the gradient only when the temperatures themselves lie in that interval,
-            // as the default isovalues do.
-            heat.Remap(0.0, 1.0);
+            // The gradient is mapped onto the field's temperature range and sampled at the raw
+            // temperature, so the colours spread over the gradient whatever the units.
+            heat.Remap(coldest, hottest);
 
             A.SetTwig(0, Garden.TwigFromPears(sortedIsomesh.Select(k =>
             {

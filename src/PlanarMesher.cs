@@ -128,6 +128,11 @@ namespace RenteTra
             // vertices added below follow that same order, minus the duplicate closing point, so
             // the indices still match.
             var closedboundary = polyline.TriangulateClosedPolyline();
+            if (closedboundary == null)
+            {
+                access.AddError("Triangulation failure", "Could not triangulate the encompassing curve; it must be closed.");
+                return;
+            }
 
 
 

@@ -55,10 +55,8 @@ namespace RenteTra
         public override void Store(IWriter writer)
         {
             writer.CommonObject(new Name("SDF_Mesh"), m.Item);
-            // Meta is written only when present, yet the reader below always asks for it under the
-            // same name.
-            if (m.HasMeta())
-                writer.Storable(new Name("Meta"), m.Meta);
+            // Meta is always written, even when empty, because the reader below asks for it.
+            writer.Storable(new Name("Meta"), m.Meta);
         }
 
         public SDF(IReader reader)

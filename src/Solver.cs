@@ -208,8 +208,8 @@ public class Solver : Component
         if (tetrefs == null || tetrefs.Length != trmesh.Faces.Count)
           tetrefs = new int[trmesh.Faces.Count];
 
-        var hotVertexIndices = System.Linq.Enumerable.Range(0, trmesh.Vertices.Count).Where(i => ColourIO.GetBSFromColor(trmesh.VertexColors[i]) == ColourIO.BS.hot).ToList();
-        var coldVertexIndices = System.Linq.Enumerable.Range(0, trmesh.Vertices.Count).Where(i => ColourIO.GetBSFromColor(trmesh.VertexColors[i]) == ColourIO.BS.cold).ToList();
+        var hotVertexIndices = System.Linq.Enumerable.Range(0, trmesh.VertexColors.Count).Where(i => ColourIO.GetBSFromColor(trmesh.VertexColors[i]) == ColourIO.BS.hot).ToList();
+        var coldVertexIndices = System.Linq.Enumerable.Range(0, trmesh.VertexColors.Count).Where(i => ColourIO.GetBSFromColor(trmesh.VertexColors[i]) == ColourIO.BS.cold).ToList();
 
         var vertsCollection = trmesh.Vertices;
         var tetIndices = trmesh.Faces.SelectMany(f => new[] { f.A, f.B, f.C, f.D }).ToArray();
@@ -372,9 +372,16 @@ public class Solver : Component
         {
           try
           {
+						// The reused solver gets the same empty fallback and bounds as a rebuild.
+						var conductivities = conductivitiesTwig.NonNullItems.DefaultIfEmpty(1.0).ToArray();
+						if (conductivities.Min() < 1e-6 || conductivities.Max() > 1e6)
+						{
+							access.AddError("Unrealistic conductivity", "There is an unrealistic conductivity in the kappa input parameter. Typical value is 0.02 W/mK for insulation and 2 W/mK for concrete.");
+							return;
+						}
 						// The solver is already built, so cancellation is not checked around this
 						// call.
-						int ret = _solv.UpdateConductivities(conductivitiesTwig.ToItemArray(Grasshopper2.Data.ToArrayMethod.No)); // This takes no time at all, can ignore cancellation.
+						int ret = _solv.UpdateConductivities(conductivities); // This takes no time at all, can ignore cancellation.
 						if (ret != 0)
 						{
 							access.AddError("Internal solver error", $"UpdateConductivities error code {ret}");

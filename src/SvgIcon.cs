@@ -202,7 +202,7 @@ namespace RenteTra
       var style = ParseStyle((string?)el.Attribute("style"));
 
       string? fill = Attr("fill", el, style);
-      bool fillIsSpecial = false;
+      bool fillIsSpecial = p.FillIsSpecial;
       if (fill != null)
       {
         fill = fill.Trim();
@@ -210,14 +210,14 @@ namespace RenteTra
           p.HasFill = false;
         else
         {
-          fillIsSpecial = IsSpecialPaint(fill);
+          p.FillIsSpecial = fillIsSpecial = IsSpecialPaint(fill);
           p.Fill = ParsePaint(fill);
           p.HasFill = true;
         }
       }
 
       string? stroke = Attr("stroke", el, style);
-      bool strokeIsSpecial = false;
+      bool strokeIsSpecial = p.StrokeIsSpecial;
       if (stroke != null)
       {
         stroke = stroke.Trim();
@@ -225,7 +225,7 @@ namespace RenteTra
           p.HasStroke = false;
         else
         {
-          strokeIsSpecial = IsSpecialPaint(stroke);
+          p.StrokeIsSpecial = strokeIsSpecial = IsSpecialPaint(stroke);
           p.Stroke = ParsePaint(stroke);
           p.HasStroke = true;
         }
@@ -271,9 +271,10 @@ namespace RenteTra
       public Kel? Stroke;
       public bool HasStroke;
       public float StrokeWidth;
+      public bool FillIsSpecial, StrokeIsSpecial;
 
       public static Pres Default =>
-        new Pres { Fill = Kel.Make(SpecialColour.Fill), HasFill = true, Stroke = Kel.Make(Colors.Black), HasStroke = false, StrokeWidth = 1f };
+        new Pres { Fill = Kel.Make(SpecialColour.Fill), HasFill = true, FillIsSpecial = true, Stroke = Kel.Make(Colors.Black), HasStroke = false, StrokeWidth = 1f };
     }
     #endregion
 
@@ -311,6 +312,8 @@ namespace RenteTra
       }
 
       float num() => float.Parse(tokens[i++], NumberStyles.Float, CultureInfo.InvariantCulture);
+      // An arc flag is a single 0 or 1, so a token such as "011" holds both flags and the next number.
+      void flag() { if (tokens[i].Length > 1 && tokens[i][0] is '0' or '1') tokens[i] = tokens[i].Substring(1); else num(); }
       // more() is true while the next token is a number. A number left after a complete operand
       // set repeats the current command, so "L 1 2 3 4" gives two lines.
       bool more() => i < tokens.Count && !(tokens[i].Length == 1 && char.IsLetter(tokens[i][0]));
@@ -323,9 +326,9 @@ namespace RenteTra
           command = t[0];
           i++;
         }
-        else if (command == '\0')
+        else if (command is '\0' or 'Z' or 'z')
         {
-          i++; // no leading command, skip
+          i++; // no leading command, or a number after Z that starts no command: skip
           continue;
         }
 
@@ -424,8 +427,8 @@ namespace RenteTra
               num();
               num();
               num();
-              num();
-              num();
+              flag();
+              flag();
               float ax = num(), ay = num();
               PointF to = rel ? new PointF(cur.X + ax, cur.Y + ay) : new PointF(ax, ay);
               segs.Add(Lin.Make(new LineF(cur, to)));

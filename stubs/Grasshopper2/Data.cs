@@ -33,7 +33,6 @@ namespace Grasshopper2.Data
     Pear(T item, MetaData meta) { Item = item; Meta = meta; }
 
     public static Pear<T> Create(T item, MetaData meta) => new(item, meta);
-    public bool HasMeta() => Meta is { IsEmpty: false };
   }
 
   public static class Garden
@@ -74,8 +73,6 @@ namespace Grasshopper2.Data.Meta
       foreach (var (name, value) in entries)
         _entries[name] = value;
     }
-
-    public bool IsEmpty => _entries.Count == 0;
 
     public static MetaData operator +(MetaData a, MetaData b) =>
       new([.. a._entries.Select(e => (e.Key, e.Value)), .. b._entries.Select(e => (e.Key, e.Value))]);

@@ -25,8 +25,8 @@ namespace GrasshopperIO
   }
 
   /// <summary>
-  /// An in-memory store: what a writer puts under a name, a reader gets back; a name that was
-  /// never written reads as default.
+  /// An in-memory store: what a writer puts under a name, a reader gets back; reading a name that
+  /// was never written throws.
   /// </summary>
   public sealed class MemoryStore : IWriter, IReader
   {
@@ -34,7 +34,7 @@ namespace GrasshopperIO
 
     public void CommonObject(Name name, CommonObject value) => _values[name.Key] = value;
     public void Storable(Name name, object value) => _values[name.Key] = value;
-    public CommonObject CommonObject(Name name) => _values.GetValueOrDefault(name.Key) as CommonObject;
-    public T Storable<T>(Name name) => _values.GetValueOrDefault(name.Key) is T t ? t : default;
+    public CommonObject CommonObject(Name name) => _values[name.Key] as CommonObject;
+    public T Storable<T>(Name name) => _values[name.Key] is T t ? t : default;
   }
 }

@@ -49,6 +49,10 @@ public class NativeToolsTests
         var c = new ApplyBoundaryConditions2D().Run((0, m), (1, new Curve[] { new LineCurve(P(0.5, -1), P(0.5, 2)) }),
             (2, new Curve[] { new LineCurve(P(1.5, -1), P(1.5, 2)) }), (3, 0.6));
         AssertColoured(m, c.Out<Mesh>(0));
+        // The output is triangulated; the caller's quad mesh stays as it was.
+        var quad = Make([P(0, 0), P(1, 0), P(1, 1), P(0, 1)], [0, 1, 2, 3]);
+        Assert.Equal(2, c.Run((0, quad)).Out<Mesh>(0).Faces.TriangleCount);
+        Assert.Equal(1, quad.Faces.QuadCount);
     }
 
     [Fact]

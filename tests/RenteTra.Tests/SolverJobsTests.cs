@@ -117,6 +117,14 @@ public class SolverJobsTests
     public void Isosurfaces_EdgeKeyIgnoresOrder() => Assert.Equal(new MidpointEdge(3, 8), new MidpointEdge(8, 3));
 
     [Fact]
+    public void SolverIcon_SkipsNumbersAfterCloseAndSplitsJoinedArcFlags()
+    {
+        // "014" holds both arc flags and the end point's x.
+        foreach (var d in new[] { "M0 0L4 0Z 2 2", "M0 0A1 1 0 014 4" })
+            Assert.True(Task.Run(() => SvgIcon.FromXml($"<svg width='24' height='24'><path d='{d}'/></svg>")).Wait(5000), d);
+    }
+
+    [Fact]
     public void SolverTestsComponent_RunsOnlyWhenAsked()
     {
         var c = new SolverTestsComponent().Run();
