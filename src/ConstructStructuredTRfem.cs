@@ -90,60 +90,60 @@ namespace RenteTra
 
 			// The x index drives the outer loop and z the inner one, so vertex i = (x*ny + y)*nz +
 			// z; cells are built only after their far corner is placed.
-			for (int y = 0; y < nx; y++)
-			for (int s = 0; s < ny; s++)
+			for (int x = 0; x < nx; x++)
+			for (int y = 0; y < ny; y++)
 			{
 				if (token.IsCancellationRequested)
 					return;
-				for(int d = 0; d < nz; d++)
+				for(int z = 0; z < nz; z++)
 				{
 					BS[i] = ColourIO.BS.interior;
-					dict[new Tuple<int, int, int>(y, s, d)] = i;
+					dict[new Tuple<int, int, int>(x, y, z)] = i;
 					P[i] = new Point3d(b.PointAt(
-						(double)y / (double)(nx - 1),
-						(double)s / (double)(ny - 1),
-						(double)d / (double)(nz - 1)));
+						(double)x / (double)(nx - 1),
+						(double)y / (double)(ny - 1),
+						(double)z / (double)(nz - 1)));
 					// The bc range was checked above, so the default branch is not reached with
 					// valid input.
 					switch(bc)
 					{
 					default: return;
 					case 0:
-						if (y == 0) BS[i] = ColourIO.BS.cold;
-						if (y == nx - 1) BS[i] = ColourIO.BS.hot;
+						if (x == 0) BS[i] = ColourIO.BS.cold;
+						if (x == nx - 1) BS[i] = ColourIO.BS.hot;
 					    break;
 					case 1:
-						if (s == 0) BS[i] = ColourIO.BS.cold;
-						if (s == ny-1) BS[i] = ColourIO.BS.hot;
+						if (y == 0) BS[i] = ColourIO.BS.cold;
+						if (y == ny-1) BS[i] = ColourIO.BS.hot;
 					    break;
 					case 2:
-						if (d == 0) BS[i] = ColourIO.BS.cold;
-						if (d == nz-1) BS[i] = ColourIO.BS.hot;
+						if (z == 0) BS[i] = ColourIO.BS.cold;
+						if (z == nz-1) BS[i] = ColourIO.BS.hot;
 					    break;
 					// Cold is the boundary part of the low half-box, hot the boundary part of the
 					// high half-box; with nx = 8, (nx-1)/2 = 3 in integer division.
 					case 3:
 						// Hot is set after cold, so a vertex that meets both conditions ends up
 						// hot.
-						if (y == 0 || s == 0 || d == 0) if (y <= (nx - 1)/2 && s <= (ny - 1)/2 && d <= (nz - 1)/2) BS[i] = ColourIO.BS.cold;
-						if (y == nx - 1 || s == ny - 1 || d == nz - 1) if (y >= (nx - 1)/2 && s >= (ny - 1)/2 && d >= (nz - 1)/2) BS[i] = ColourIO.BS.hot;
+						if (x == 0 || y == 0 || z == 0) if (x <= (nx - 1)/2 && y <= (ny - 1)/2 && z <= (nz - 1)/2) BS[i] = ColourIO.BS.cold;
+						if (x == nx - 1 || y == ny - 1 || z == nz - 1) if (x >= (nx - 1)/2 && y >= (ny - 1)/2 && z >= (nz - 1)/2) BS[i] = ColourIO.BS.hot;
 					    break;
 					}
 					i++;
 
-					// A cell is emitted when its highest corner (y, s, d) is visited; the other
+					// A cell is emitted when its highest corner (x, y, z) is visited; the other
 					// seven already have indices.
-					if (y >= 1 && s >= 1 && d >= 1)
+					if (x >= 1 && y >= 1 && z >= 1)
 					{
 						var F0 = new int[8];
-						F0[0] = dict[new Tuple<int, int, int>(y - 1, s - 1, d - 1)];
-						F0[1] = dict[new Tuple<int, int, int>(y, s - 1, d - 1)];
-						F0[2] = dict[new Tuple<int, int, int>(y, s, d - 1)];
-						F0[3] = dict[new Tuple<int, int, int>(y - 1, s, d - 1)];
-						F0[4] = dict[new Tuple<int, int, int>(y - 1, s - 1, d)];
-						F0[5] = dict[new Tuple<int, int, int>(y, s - 1, d)];
-						F0[6] = dict[new Tuple<int, int, int>(y, s, d)];
-						F0[7] = dict[new Tuple<int, int, int>(y - 1, s, d)];
+						F0[0] = dict[new Tuple<int, int, int>(x - 1, y - 1, z - 1)];
+						F0[1] = dict[new Tuple<int, int, int>(x, y - 1, z - 1)];
+						F0[2] = dict[new Tuple<int, int, int>(x, y, z - 1)];
+						F0[3] = dict[new Tuple<int, int, int>(x - 1, y, z - 1)];
+						F0[4] = dict[new Tuple<int, int, int>(x - 1, y - 1, z)];
+						F0[5] = dict[new Tuple<int, int, int>(x, y - 1, z)];
+						F0[6] = dict[new Tuple<int, int, int>(x, y, z)];
+						F0[7] = dict[new Tuple<int, int, int>(x - 1, y, z)];
 						for (int t = 0; t < 6; t++)
 						{
 							// Guards against writing past the precomputed tet count.
@@ -241,55 +241,55 @@ namespace RenteTra
 			int fi = 0;
 			Mesh mesh;
 
-			for (int y = 0; y < nx; y++)
-			for (int s = 0; s < ny; s++)
+			for (int x = 0; x < nx; x++)
+			for (int y = 0; y < ny; y++)
 			{
 				if (token.IsCancellationRequested)
 					return;
 				// Base-plane lattice points of this column and of its +x and +y neighbours; z is
 				// fixed at 0, so EP is compared in x and y only.
 				var P00 = new Point3d(b.PointAt(
-						(double)y / (double)(nx - 1),
-						(double)s / (double)(ny - 1),
+						(double)x / (double)(nx - 1),
+						(double)y / (double)(ny - 1),
 						(double)0 / (double)(nz - 1)));
-				// For the last column y+1 runs past the box, giving a parameter above 1.
+				// For the last column x+1 runs past the box, giving a parameter above 1.
 				var P10 = new Point3d(b.PointAt(
-						(double)(y+1) / (double)(nx - 1),
-						(double)s / (double)(ny - 1),
+						(double)(x+1) / (double)(nx - 1),
+						(double)y / (double)(ny - 1),
 						(double)0 / (double)(nz - 1)));
 				var P01 = new Point3d(b.PointAt(
-						(double)y / (double)(nx - 1),
-						(double)(s+1) / (double)(ny - 1),
+						(double)x / (double)(nx - 1),
+						(double)(y+1) / (double)(ny - 1),
 						(double)0 / (double)(nz - 1)));
-				for(int d = 0; d < nz; d++)
+				for(int z = 0; z < nz; z++)
 				{
 					BS[i] = ColourIO.BS.interior;
-					dict[new Tuple<int, int, int>(y, s, d)] = i;
+					dict[new Tuple<int, int, int>(x, y, z)] = i;
 					P[i] = new Point3d(b.PointAt(
-						(double)y / (double)(nx - 1),
-						(double)s / (double)(ny - 1),
-						(double)d / (double)(nz - 1)));
-					if (y == 0 || s == 0) BS[i] = ColourIO.BS.cold;
+						(double)x / (double)(nx - 1),
+						(double)y / (double)(ny - 1),
+						(double)z / (double)(nz - 1)));
+					if (x == 0 || y == 0) BS[i] = ColourIO.BS.cold;
 					// A vertex goes hot when its column's +x and +y neighbours both reach EP; this
 					// overrides cold.
 					if (P10.X >= EP.X && P01.Y >= EP.Y) BS[i] = ColourIO.BS.hot;
 					i++;
 
-					if (y >= 1 && s >= 1 && d >= 1)
+					if (x >= 1 && y >= 1 && z >= 1)
 					{
 						// Cells whose low corner lies at or beyond EP in both x and y are left
 						// out, which cuts the notch of the L.
 						if ( !(P00.X >= EP.X && P00.Y >= EP.Y ))
 						{
 							var F0 = new int[8];
-							F0[0] = dict[new Tuple<int, int, int>(y - 1, s - 1, d - 1)];
-							F0[1] = dict[new Tuple<int, int, int>(y, s - 1, d - 1)];
-							F0[2] = dict[new Tuple<int, int, int>(y, s, d - 1)];
-							F0[3] = dict[new Tuple<int, int, int>(y - 1, s, d - 1)];
-							F0[4] = dict[new Tuple<int, int, int>(y - 1, s - 1, d)];
-							F0[5] = dict[new Tuple<int, int, int>(y, s - 1, d)];
-							F0[6] = dict[new Tuple<int, int, int>(y, s, d)];
-							F0[7] = dict[new Tuple<int, int, int>(y - 1, s, d)];
+							F0[0] = dict[new Tuple<int, int, int>(x - 1, y - 1, z - 1)];
+							F0[1] = dict[new Tuple<int, int, int>(x, y - 1, z - 1)];
+							F0[2] = dict[new Tuple<int, int, int>(x, y, z - 1)];
+							F0[3] = dict[new Tuple<int, int, int>(x - 1, y, z - 1)];
+							F0[4] = dict[new Tuple<int, int, int>(x - 1, y - 1, z)];
+							F0[5] = dict[new Tuple<int, int, int>(x, y - 1, z)];
+							F0[6] = dict[new Tuple<int, int, int>(x, y, z)];
+							F0[7] = dict[new Tuple<int, int, int>(x - 1, y, z)];
 							for (int t = 0; t < 6; t++)
 							{
 								if (fi >= F.Length) throw new Exception("uhoh");
