@@ -65,8 +65,8 @@ namespace RenteTra
 
             // Tet meshes are stored as quad facets, so any triangle means the input is not a tet
             // mesh and nothing is output.
-            var countOne = TRmesh.Faces.TriangleCount;
-            if (countOne != 0) return;
+            var triangleCount = TRmesh.Faces.TriangleCount;
+            if (triangleCount != 0) return;
 
             // Maps the enum to the integer code expected by MeshUtilities.Cut; All maps to 0,
             // OutsideOnly to 2 and InsideOnly to 3.

@@ -200,16 +200,16 @@ namespace RenteTra
 
                 // The rod is sampled at 100000 points. The cylinder colours below index into this
                 // same array, so both must use the same count.
-                var L = 100000;
+                var sampleCount = 100000;
 
-                var tempLambdaAlongLine = new double[L];
+                var tempLambdaAlongLine = new double[sampleCount];
 
-                for (int i = 0; i < L; i++)
+                for (int i = 0; i < sampleCount; i++)
                 {
                     // The parameter runs from 0 to 1 inclusive, so the first and last samples fall
                     // exactly on the line's end points.
-                    var lernyp = l.PointAt(i / ((double)L - 1));
-                    var mp = TRmesh.ClosestMeshPoint(lernyp, 0.001);
+                    var samplePoint = l.PointAt(i / ((double)sampleCount - 1));
+                    var mp = TRmesh.ClosestMeshPoint(samplePoint, 0.001);
                     if (mp == null)
                     {
                         access.AddError("Line off mesh", "The input line is off the input mesh.");
@@ -256,11 +256,11 @@ namespace RenteTra
                         me.VertexColors.SetColor(i, System.Drawing.Color.FromArgb(0, 0, 0, 0));
                         continue;
                     }
-                    // If param is exactly 1, scaled equals L, and that vertex keeps its default
+                    // If param is exactly 1, scaled equals sampleCount, and that vertex keeps its default
                     // colour because of the range check below.
-                    var scaled = (int)(param * L);
+                    var scaled = (int)(param * sampleCount);
 
-                    if (scaled < 0 || scaled >= L) continue;
+                    if (scaled < 0 || scaled >= sampleCount) continue;
 
                     var value = temp[scaled];
                     // The gradient is given temperatures between 0 and 1, so its range should

@@ -56,8 +56,8 @@ namespace RenteTra
 
         // This counts triangular faces; dihedral angles and aspect ratios are output only when
         // there are none, so mixed or triangle meshes get just the joint quality.
-        int ntet = trmesh.Faces.TriangleCount;
-        if (ntet == 0)
+        int triangleCount = trmesh.Faces.TriangleCount;
+        if (triangleCount == 0)
         {
           // Values are wrapped as mathematical angles so the output parameter treats them as
           // angles rather than plain numbers.

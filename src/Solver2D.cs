@@ -155,7 +155,7 @@ protected override void BeforeProcess(Solution solution)
             // input was not completed before this solution began, "f" otherwise; only the first
             // four inputs are read.
             string exp = (expirationCache[0] ? "e" : "f") + (expirationCache[1] ? "e" : "f") + (expirationCache[2] ? "e" : "f") + (expirationCache[3] ? "e" : "f");
-            var neverSolvedBefore = exp == "feff";
+            var onlyConductivitiesChanged = exp == "feff";
 
             a.GetItem(index: 0, out rh.Geometry.Mesh? mOriginal);
             // Any quad face stops the run, because the solver and the barycentric field below only

@@ -137,11 +137,11 @@ public static class SolverTests
         var mesh = CreateSimpleTriangleMesh();
         var trefs = new int[mesh.Faces.Count];
         var conductivities = new[] { 1.0 };
-        // Three cumulative flux levels, so three cumulative results are expected back.
-        var cumulativeFluxes = new[] { 0.25, 0.5, 0.75 };
+        // Three isovalues, so three cumulative fluxes are expected back.
+        var isovalues = new[] { 0.25, 0.5, 0.75 };
 
         using var solver = new G2(mesh, trefs, method: 0);
-        var (solutions, heatFlow, heatFlux, cumMesh, cumHeatFluxes) = solver.Solve(conductivities, cumulativeFluxes);
+        var (solutions, isolines, heatFlux, heatFluxMesh, cumHeatFluxes) = solver.Solve(conductivities, isovalues);
 
         // Validate solutions array
         if (solutions == null || solutions.Length != solver.NVerts)
@@ -152,7 +152,7 @@ public static class SolverTests
             throw new Exception($"HeatFlux array wrong size");
 
         // Validate cumulative fluxes
-        if (cumHeatFluxes == null || cumHeatFluxes.Length != cumulativeFluxes.Length)
+        if (cumHeatFluxes == null || cumHeatFluxes.Length != isovalues.Length)
             throw new Exception($"CumHeatFluxes array wrong size");
 
         return $"Solutions: {solutions.Length} values, range [{solutions.Min():F3}, {solutions.Max():F3}]";
@@ -193,11 +193,11 @@ public static class SolverTests
 
     static string G3_Constructor_ValidTetMesh()
     {
-        var (verts, tets, trefs, vrefs, orients) = CreateSimpleTetMesh();
+        var (verts, tets, trefs, hotVertices, coldVertices) = CreateSimpleTetMesh();
 
         var materialConductivities = new[] { 1.0 };
 
-        using var solver = new G3(verts, tets, trefs, materialConductivities, vrefs, orients);
+        using var solver = new G3(verts, tets, trefs, materialConductivities, hotVertices, coldVertices);
 
         if (!solver.IsValid)
             throw new Exception("Solver should be valid after construction");
@@ -260,10 +260,10 @@ public static class SolverTests
 
     static string G3_Solve_ReturnsValidSolutions()
     {
-        var (verts, tets, trefs, vrefs, orients) = CreateSimpleTetMesh();
+        var (verts, tets, trefs, hotVertices, coldVertices) = CreateSimpleTetMesh();
         var materialConductivities = new[] { 1.0 };
 
-        using var solver = new G3(verts, tets, trefs, materialConductivities, vrefs, orients);
+        using var solver = new G3(verts, tets, trefs, materialConductivities, hotVertices, coldVertices);
         var solutions = solver.Solve();
 
         if (solutions == null || solutions.Length != solver.NVerts)
@@ -274,11 +274,11 @@ public static class SolverTests
 
     static string G3_UpdateConductivities_Works()
     {
-        var (verts, tets, trefs, vrefs, orients) = CreateSimpleTetMesh();
+        var (verts, tets, trefs, hotVertices, coldVertices) = CreateSimpleTetMesh();
         var materialConductivities1 = new[] { 1.0 };
         var materialConductivities2 = new[] { 2.0 };
 
-        using var solver = new G3(verts, tets, trefs, materialConductivities1, vrefs, orients);
+        using var solver = new G3(verts, tets, trefs, materialConductivities1, hotVertices, coldVertices);
         var solutions1 = solver.Solve();
 
         // The mesh stays the same and only the material table changes, so the solver is reused
@@ -292,10 +292,10 @@ public static class SolverTests
 
     static string G3_Dispose_ReleasesHandle()
     {
-        var (verts, tets, trefs, vrefs, orients) = CreateSimpleTetMesh();
+        var (verts, tets, trefs, hotVertices, coldVertices) = CreateSimpleTetMesh();
         var materialConductivities = new[] { 1.0 };
 
-        var solver = new G3(verts, tets, trefs, materialConductivities, vrefs, orients);
+        var solver = new G3(verts, tets, trefs, materialConductivities, hotVertices, coldVertices);
         solver.Dispose();
 
         // Unlike G2, this checks disposal by behaviour, because Solve must throw
@@ -314,10 +314,10 @@ public static class SolverTests
 
     static string G3_DoubleDispose_Safe()
     {
-        var (verts, tets, trefs, vrefs, orients) = CreateSimpleTetMesh();
+        var (verts, tets, trefs, hotVertices, coldVertices) = CreateSimpleTetMesh();
         var materialConductivities = new[] { 1.0 };
 
-        var solver = new G3(verts, tets, trefs, materialConductivities, vrefs, orients);
+        var solver = new G3(verts, tets, trefs, materialConductivities, hotVertices, coldVertices);
         solver.Dispose();
         solver.Dispose(); // Should not throw
 
@@ -395,7 +395,7 @@ public static class SolverTests
         return mesh;
     }
 
-    static (double[] verts, int[] tets, int[] trefs, int[] vrefs, int[] orients) CreateSimpleTetMesh()
+    static (double[] verts, int[] tets, int[] trefs, int[] hotVertices, int[] coldVertices) CreateSimpleTetMesh()
     {
         // Create a simple tetrahedral mesh: a unit cube split into five tetrahedra
         var verts = new double[]
@@ -423,17 +423,17 @@ public static class SolverTests
         // One material index per tet, all of them 0.
         var trefs = new int[5]; // All reference material 0
 
-        // vrefs and orients are parallel four-entry arrays for the top-face vertices 4 to 7.
-        var vrefs = new int[]
+        // The top face (vertices 4 to 7) is hot and the bottom face (vertices 0 to 3) is cold.
+        var hotVertices = new int[]
         {
             4, 5, 6, 7
         };
 
-        var orients = new int[]
+        var coldVertices = new int[]
         {
             0, 1, 2, 3
         };
 
-        return (verts, tets, trefs, vrefs, orients);
+        return (verts, tets, trefs, hotVertices, coldVertices);
     }
 }
