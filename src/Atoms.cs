@@ -25,7 +25,7 @@ namespace RenteTra
             this.intention = intention;
             // Time is stored as whole Unix seconds, so two atoms built within the same second get
             // equal stamps.
-            this.time = (long)DateTimeOffset.Now.ToUnixTimeSeconds();
+            this.time = DateTimeOffset.Now.ToUnixTimeSeconds();
         }
     }
 }

@@ -127,11 +127,7 @@ namespace RenteTra
         /// <param name="col"></param>
         public static int ColorToBoundaryStatus(System.Drawing.Color col)
         {
-            int a = col.A;
-            int r = col.R;
-            int g = col.G;
-            int b = col.B;
-            switch (r)
+            switch (col.R)
             {
                 case 39:
                     return 1;
@@ -246,7 +242,7 @@ namespace RenteTra
                     }
                 }
             }
-            m.VertexColors.SetColors(bss.Select(c => BoundaryStatusToColor((int)c)).ToArray());
+            m.VertexColors.SetColors(bss.Select(c => BoundaryStatusToColor(c)).ToArray());
         }
 
         /// <summary>

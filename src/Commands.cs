@@ -156,7 +156,7 @@ namespace RenteTra
             {
                 // Runs before any manual load, so success here shows the library was resolved
                 // without this command loading it.
-                bool resolverTest = TestPInvokeCall();
+                TestPInvokeCall();
                 RhinoApp.WriteLine("  [SUCCESS] Resolver worked! P/Invoke resolved 'poissonvol'");
             }
             catch (System.DllNotFoundException dno)
@@ -213,7 +213,7 @@ namespace RenteTra
                     {
                         // Load is called only to obtain its exception message, which explains why
                         // TryLoad failed.
-                        var h2 = System.Runtime.InteropServices.NativeLibrary.Load(targetPath);
+                        System.Runtime.InteropServices.NativeLibrary.Load(targetPath);
                     }
                     catch (System.DllNotFoundException dnf2)
                     {
@@ -307,7 +307,7 @@ namespace RenteTra
             // Using TestSldmMalloc as it's part of the SLDM API
             try
             {
-                int result = TestSldmMalloc(IntPtr.Zero, null, 0, out var handle, IntPtr.Zero);
+                TestSldmMalloc(IntPtr.Zero, null, 0, out _, IntPtr.Zero);
                 return true; // If we get here, P/Invoke worked
             }
             catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException or BadImageFormatException)

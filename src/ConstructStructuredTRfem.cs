@@ -164,7 +164,7 @@ namespace RenteTra
 			// Capacity is set to a quarter of the tet count.
 			mesh.Faces.Capacity = F.Length / 4;
 			mesh.Vertices.AddVertices(P);
-			mesh.VertexColors.AppendColors(BS.Select(s => ColourIO.BoundaryStatusToColor((int)s)).ToArray());
+			mesh.VertexColors.AppendColors(BS.Select(s => ColourIO.BoundaryStatusToColor(s)).ToArray());
 			mesh.Faces.AddFaces(F);
 			int[] refs = materialIndexChanges.NonNullItems.ToArray();
 			if (refs.Length != 0)
@@ -309,7 +309,7 @@ namespace RenteTra
 			mesh.VertexColors.Capacity = P.Length;
 			mesh.Faces.Capacity = F.Length / 4;
 			mesh.Vertices.AddVertices(P);
-			mesh.VertexColors.AppendColors(BS.Select(s => ColourIO.BoundaryStatusToColor((int)s)).ToArray());
+			mesh.VertexColors.AppendColors(BS.Select(s => ColourIO.BoundaryStatusToColor(s)).ToArray());
 			// Only the fi tets actually built are added, since skipped cells leave the tail of F
 			// unused.
 			mesh.Faces.AddFaces(F.Take(fi));

@@ -21,7 +21,7 @@ namespace RenteTra
             var assembly = typeof(Trinf).Assembly;
             // First throws when no name matches, so the Any check below never sees a missing
             // resource; the first name containing the text wins.
-            var resourceName = typeof(Trinf).Assembly.GetManifestResourceNames()
+            var resourceName = assembly.GetManifestResourceNames()
                 .First(a => a.Contains(baseResourceName, StringComparison.OrdinalIgnoreCase));
 
             if (!resourceName.Any())
@@ -49,7 +49,7 @@ namespace RenteTra
         {
             var assembly = typeof(Trinf).Assembly;
 
-            var resourceName = typeof(Trinf).Assembly.GetManifestResourceNames()
+            var resourceName = assembly.GetManifestResourceNames()
                 .First(a => a.Contains(baseResourceName, StringComparison.OrdinalIgnoreCase));
 
             if (!resourceName.Any())
@@ -155,16 +155,15 @@ namespace RenteTra
             var netDir = Path.GetFullPath(Path.Combine(assemblyDir, "..", "net48"));
 
             // 1. Prefer file next to assembly.dll (e.g. rh8 after a manual copy)
-            var nativeNameLocal = GetNativeLibraryFileName();
+            var nativeName = GetNativeLibraryFileName();
             // The file next to the assembly is tried first, so a local copy overrides the one in
             // the sibling net48 folder.
-            var candidateLocal = Path.Combine(assemblyDir, nativeNameLocal);
+            var candidateLocal = Path.Combine(assemblyDir, nativeName);
             if (NativeLibrary.TryLoad(candidateLocal, out var handleLocal))
                 return handleLocal;
 
 
             // 2. Fallback: try net48
-            var nativeName = GetNativeLibraryFileName();
             var candidate = Path.Combine(netDir, nativeName);
             if (NativeLibrary.TryLoad(candidate, out var handle))
                 return handle;

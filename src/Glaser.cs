@@ -148,7 +148,7 @@ namespace RenteTra
 
             access.GetItem<Mesh>(0, out var m);
             access.GetTwig<double>(1, out var twig);
-            var lambda = twig.NonNullItems.ToList().ToArray();
+            var lambda = twig.NonNullItems.ToArray();
             access.GetItem<Line>(2, out var l);
             access.GetItem<double>(3, out var r);
             // A negative radius, the default, means automatic sizing: the radius becomes 1/30 of

@@ -313,8 +313,7 @@ public class Solver : Component
         }
 
         int numVertices = vertsCollection.Count;
-        int ntet;
-        ntet = tetrefs.Count();
+        int ntet = tetrefs.Length;
         bool[] isVertexUsed = new bool[numVertices];
         for (int i = 0; i < numVertices; i++)
           isVertexUsed[i] = false;
@@ -339,7 +338,7 @@ public class Solver : Component
         if (access.Solution.Token.IsCancellationRequested) return;
         try
         {
-          _solv = new G3(vertsCollection.SelectMany(pp => new[] { pp.X, pp.Y, pp.Z }).ToArray(), tetIndices.ToArray(), tetrefs.ToArray(), conductivities.ToArray(), hotVertexIndices.ToArray(), coldVertexIndices.ToArray(), trustedTol);
+          _solv = new G3(vertsCollection.SelectMany(pp => new[] { pp.X, pp.Y, pp.Z }).ToArray(), tetIndices, tetrefs, conductivities.ToArray(), hotVertexIndices.ToArray(), coldVertexIndices.ToArray(), trustedTol);
         }
         catch (InvalidOperationException e)
         {
@@ -427,7 +426,7 @@ public class Solver : Component
       }
 
       //Atomise
-      RenteTra.Atoms.atoms.Add((new Atom(solutions.Length, this.GetType().Name)));
+      RenteTra.Atoms.atoms.Add(new Atom(solutions.Length, this.GetType().Name));
       var confirmation = NativeLicense.GetLicenseInfo();
     }
   }
