@@ -11,8 +11,8 @@ namespace RenteTra
     internal static class ColourIO
     {
         /// <summary>
-        /// Boundary status of a vertex. The numeric values are what BoundaryStatusToColor(int) and
-        /// ColorToBoundaryStatus switch on, so they must stay in step.
+        /// Boundary status of a vertex. The numeric values are the ints that BoundaryStatusToColor(int)
+        /// takes and ColorToBoundaryStatus returns.
         /// </summary>
         public enum BS
         {
@@ -104,17 +104,17 @@ namespace RenteTra
             int alpha = 150;
             switch (bs)
             {
-                case 1: // cold
+                case (int)BS.cold:
                     return Color.FromArgb(alpha, 39, 168, 247);
-                case 2: // hot and cold
+                case (int)BS.hotAndCold:
                     return Color.FromArgb(alpha, 245, 85, 0);
-                case 3: // hot
+                case (int)BS.hot:
                     // Green and blue here differ from the UiTint on BS; reading back only checks
                     // red, so the round trip still holds.
                     return Color.FromArgb(alpha, 255, 0, 129);
-                case 4: // adiabatic
+                case (int)BS.boundaryNeumann:
                     return Color.FromArgb(alpha, 135, 149, 111);
-                case 5: // interior
+                case (int)BS.interior:
                     return Color.FromArgb(alpha, 50, 15, 145);
                 default:
                     return Color.FromArgb(alpha, 150, 150, 150); // unset
@@ -130,17 +130,17 @@ namespace RenteTra
             switch (col.R)
             {
                 case 39:
-                    return 1;
+                    return (int)BS.cold;
                 case 245:
-                    return 2;
+                    return (int)BS.hotAndCold;
                 case 255:
-                    return 3;
+                    return (int)BS.hot;
                 case 135:
-                    return 4;
+                    return (int)BS.boundaryNeumann;
                 case 50:
-                    return 5;
+                    return (int)BS.interior;
                 default:
-                    return -1;
+                    return (int)BS.unset;
             }
         }
 
@@ -153,17 +153,17 @@ namespace RenteTra
             switch (col.Rb)
             {
                 case 39:
-                    return 1;
+                    return (int)BS.cold;
                 case 245:
-                    return 2;
+                    return (int)BS.hotAndCold;
                 case 255:
-                    return 3;
+                    return (int)BS.hot;
                 case 135:
-                    return 4;
+                    return (int)BS.boundaryNeumann;
                 case 50:
-                    return 5;
+                    return (int)BS.interior;
                 default:
-                    return -1;
+                    return (int)BS.unset;
             }
         }
 

@@ -61,10 +61,10 @@ namespace RenteTra
                 for(var index = 0; index<colours.Length;index++) colours[index] = mesh.VertexColors[index];
                 var statuses = colours.Select(c => ColourIO.ColorToBoundaryStatus(c.ToEto())).ToArray();
                 // Status 2 marks a vertex that is both hot and cold.
-                if (statuses.Any(s => s == 2)) access.AddWarning("Overlapping boundary status", "This TRmesh contains vertices that are both cold and hot at the same time.");
+                if (statuses.Any(s => s == (int)ColourIO.BS.hotAndCold)) access.AddWarning("Overlapping boundary status", "This TRmesh contains vertices that are both cold and hot at the same time.");
                 // The mesh counts as having boundary conditions only if at least one cold (1) and
                 // one hot (3) vertex are present.
-                hasColdAndHot = statuses.Any(s => s == 1) && statuses.Any(s => s == 3);
+                hasColdAndHot = statuses.Any(s => s == (int)ColourIO.BS.cold) && statuses.Any(s => s == (int)ColourIO.BS.hot);
                 // Each point carries its vertex colour as display metadata so the points preview
                 // with their boundary status.
                 access.SetTwig(0, TwigFromPears(Enumerable.Range(0,mesh.Vertices.Count).Select(i =>
@@ -78,11 +78,11 @@ namespace RenteTra
                 if (cts.IsCancellationRequested) return;
                 // Outputs 5, 6 and 7 count statuses 1 (cold), 3 (hot) and 4 (neumann, the
                 // adiabatic count).
-                access.SetItem(5, statuses.Where(s => s == 1).Count());
+                access.SetItem(5, statuses.Where(s => s == (int)ColourIO.BS.cold).Count());
                 if (cts.IsCancellationRequested) return;
-                access.SetItem(6, statuses.Where(s => s == 3).Count());
+                access.SetItem(6, statuses.Where(s => s == (int)ColourIO.BS.hot).Count());
                 if (cts.IsCancellationRequested) return;
-                access.SetItem(7, statuses.Where(s => s == 4).Count());
+                access.SetItem(7, statuses.Where(s => s == (int)ColourIO.BS.boundaryNeumann).Count());
             }
             else
             {

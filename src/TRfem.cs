@@ -23,12 +23,7 @@ namespace RenteTra
         try
         {
           Dialogs.ShowMessage(
-            "This version of TRfem contains only the Grasshopper 2 edition.\n\n" +
-            "Grasshopper 2 is included with Rhino WIP (Rhino 9). It is not available in Rhino 8.\n\n" +
-            "Please install RhinoWIP from:\n" +
-            "https://www.rhino3d.com/download/rhino/wip/\n\n" +
-            "It is free of charge. Your existing Rhino 8 license will work.\n\n" +
-            "A Grasshopper 1 edition of TRfem may become available in the future.",
+            Init.Gh2MissingMessage,
             "TRfem: Grasshopper 2 Required",
             ShowMessageButton.OK,
             ShowMessageIcon.Warning);
@@ -36,12 +31,7 @@ namespace RenteTra
         catch
         {
           // Dialogs may not be usable during PlugIn load
-          RhinoApp.WriteLine(
-            "TRfem: This version of TRfem contains only the Grasshopper 2 edition.\n\n" +
-            "Grasshopper 2 is included with Rhino WIP (Rhino 9). It is not available in Rhino 8.\n\n" +
-            "Please install RhinoWIP from:\nhttps://www.rhino3d.com/download/rhino/wip/\n\n" +
-            "It is free of charge. Your existing Rhino 8 license will work.\n\n" +
-            "A Grasshopper 1 edition of TRfem may become available in the future.");
+          RhinoApp.WriteLine("TRfem: " + Init.Gh2MissingMessage);
         }
 
         // Reports success even without Grasshopper 2, so Rhino keeps the plug-in loaded rather
