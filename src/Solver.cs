@@ -121,25 +121,25 @@ public class Solver : Component
 
     public override double ScalarAt(Point3d point)
     {
-      // Step 1: Find the closest point on the mesh and its face
+      // Find the closest point on the mesh and its face
       MeshPoint mp = trmesh.ClosestMeshPoint(point, double.PositiveInfinity);
       // The closest quad face is treated as the tet whose four corners give the interpolant;
       // points outside the mesh are extrapolated from the nearest tet.
       int fi = mp.FaceIndex;
 
-      // Step 2: Get the indices of the vertices of the tetrahedron containing the point
+      // Get the indices of the vertices of the tetrahedron containing the point
       int v0i = trmesh.Faces[fi].A;
       int v1i = trmesh.Faces[fi].B;
       int v2i = trmesh.Faces[fi].C;
       int v3i = trmesh.Faces[fi].D;
 
-      // Step 3: Get the scalar field values at each vertex
+      // Get the scalar field values at each vertex
       double f0 = vertexSolutions[v0i];
       double f1 = vertexSolutions[v1i];
       double f2 = vertexSolutions[v2i];
       double f3 = vertexSolutions[v3i];
 
-      // Step 4: Build the matrix of the tetrahedron's corner coordinates
+      // Build the matrix of the tetrahedron's corner coordinates
       Transform matrix = new Transform();
       matrix.M00 = trmesh.Vertices[v0i].X; matrix.M01 = trmesh.Vertices[v0i].Y; matrix.M02 = trmesh.Vertices[v0i].Z; matrix.M03 = 1.0;
       matrix.M10 = trmesh.Vertices[v1i].X; matrix.M11 = trmesh.Vertices[v1i].Y; matrix.M12 = trmesh.Vertices[v1i].Z; matrix.M13 = 1.0;
@@ -157,7 +157,7 @@ public class Solver : Component
       double b2 = xform.M20 * f0 + xform.M21 * f1 + xform.M22 * f2 + xform.M23 * f3;
       double b3 = xform.M30 * f0 + xform.M31 * f1 + xform.M32 * f2 + xform.M33 * f3;
 
-      // Step 5: Evaluate the linear interpolant at the point
+      // Evaluate the linear interpolant at the point
       return b0 * point.X + b1 * point.Y + b2 * point.Z + b3;
     }
 

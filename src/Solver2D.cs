@@ -168,7 +168,7 @@ protected override void BeforeProcess(Solution solution)
 
             a.GetTwig(index: 1, out Twig<double> conductivities);
 
-            // 1b - handle ref indexes possibly different from actual face count
+            // Handle ref indexes possibly different from actual face count
             var trefs = ColourIO.GetMaterialIndices(mOriginal);
             // A material index list whose length differs from the face count is replaced by all
             // zeros, so every face then takes the first conductivity.
