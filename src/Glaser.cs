@@ -256,8 +256,8 @@ namespace RenteTra
                         me.VertexColors.SetColor(i, System.Drawing.Color.FromArgb(0, 0, 0, 0));
                         continue;
                     }
-                    // If param is exactly 1, scaled equals sampleCount, and that vertex keeps its default
-                    // colour because of the range check below.
+                    // If param is exactly 1, scaled equals sampleCount, and that vertex keeps its
+                    // default colour because of the range check below.
                     var scaled = (int)(param * sampleCount);
 
                     if (scaled < 0 || scaled >= sampleCount) continue;
